@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -330,12 +331,6 @@ public partial class MainWindow : Window
         updateBusy = busy;
         CheckUpdate.IsEnabled = CheckUpdateSettings.IsEnabled = DownloadUpdate.IsEnabled = !busy;
     }
-
-    private Device? SelectedDevice => Devices.SelectedItem as Device;
-
-    private Volume? SelectedVolume => Volumes.SelectedItem as Volume;
-
-    private Profile? SelectedProfile => Profiles.SelectedItem as Profile;
 
     private Mapping? SelectedMapping => Mappings.SelectedItem as Mapping;
 
