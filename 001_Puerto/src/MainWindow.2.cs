@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         Func<Task>? retry = null;
         // The retry delegate is assigned further down, so the retry button reads the variable at
         // click time rather than capturing a null.
-        var form = new Editor(this, "Expulsión bloqueada", showSpinner: false, wide: false, "_Reintentar", true, () => retry?.Invoke()!);
+        var form = new Editor(this, "Expulsión bloqueada", false, false, "_Reintentar", true, () => retry?.Invoke()!);
         // While a check or an eject is running the dialog refuses to close, so those continuations
         // never touch a closed window.
         form.Closing += (_, args) =>
@@ -86,12 +86,12 @@ public partial class MainWindow : Window
         iconFactory.SetValue(HeightProperty, 18.0);
         iconFactory.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
         iconFactory.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        iconFactory.SetBinding(Image.SourceProperty, new Binding(nameof(BlockingProcess.Executable)) { Converter = new ProcessIconConverter() });
+        iconFactory.SetBinding(Image.SourceProperty, new Binding(nameof(VolumeBlocker.Executable)) { Converter = new ProcessIconConverter() });
         list.Columns.Add(new DataGridTemplateColumn { Header = "", CellTemplate = new DataTemplate { VisualTree = iconFactory }, Width = 32 });
-        list.Columns.Add(new DataGridTextColumn { Header = "Proceso", Binding = new Binding(nameof(BlockingProcess.Name)), Width = 145 });
-        list.Columns.Add(new DataGridTextColumn { Header = "PID", Binding = new Binding(nameof(BlockingProcess.Pid)), Width = 60 });
-        list.Columns.Add(new DataGridTextColumn { Header = "Ruta del ejecutable", Binding = new Binding(nameof(BlockingProcess.ExecutableDisplay)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
-        list.Columns.Add(new DataGridTextColumn { Header = "Archivo abierto", Binding = new Binding(nameof(BlockingProcess.Path)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        list.Columns.Add(new DataGridTextColumn { Header = "Proceso", Binding = new Binding(nameof(VolumeBlocker.Name)), Width = 145 });
+        list.Columns.Add(new DataGridTextColumn { Header = "PID", Binding = new Binding(nameof(VolumeBlocker.Pid)), Width = 60 });
+        list.Columns.Add(new DataGridTextColumn { Header = "Ruta del ejecutable", Binding = new Binding(nameof(VolumeBlocker.ExecutableDisplay)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
+        list.Columns.Add(new DataGridTextColumn { Header = "Archivo abierto", Binding = new Binding(nameof(VolumeBlocker.Path)), Width = new DataGridLength(1, DataGridLengthUnitType.Star) });
         var columnHeaderStyle = new Style(typeof(ControlsPrimitives.DataGridColumnHeader));
         columnHeaderStyle.Setters.Add(new Setter(BackgroundProperty, Resources["Hover"]));
         columnHeaderStyle.Setters.Add(new Setter(ForegroundProperty, Resources["Ink"]));
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
         WControls.Button? close = null;
         WControls.Button? unlock = null;
 
-        void ShowBlockers(IReadOnlyList<BlockingProcess> blockers) => list.ItemsSource = blockers;
+        void ShowBlockers(IReadOnlyList<VolumeBlocker> blockers) => list.ItemsSource = blockers;
 
         // Rechecks which processes keep files open on the vetoed volume. Cancellation is checked
         // after every await so nothing updates once the dialog has closed.
@@ -194,12 +194,14 @@ public partial class MainWindow : Window
                 // Each check starts at least 1.2 seconds after it is requested.
                 await Task.Delay(TimeSpan.FromSeconds(1.2));
                 cancellation.ThrowIfCancellationRequested();
-                var blockers = await VolumeInventory.BlockingProcesses(currentVeto.Volume.Root);
+                // The query carries no earlier blockers, so only processes found now are listed.
+                var query = new EjectBlockedException(currentVeto.Message, [], currentVeto.Veto, currentVeto.FileHint, currentVeto.VetoName);
+                var blockers = await Task.Run(() => Storage.FindEjectBlockers(device, query, cancellation));
                 cancellation.ThrowIfCancellationRequested();
                 // The veto is replaced only by a non-empty list, so an empty result keeps the
                 // previous veto.
                 if (blockers.Length > 0)
-                    currentVeto = new EjectBlockedException(currentVeto.Volume, blockers);
+                    currentVeto = new EjectBlockedException(currentVeto.Message, blockers, currentVeto.Veto, currentVeto.FileHint, currentVeto.VetoName);
                 // The path is read by index before ShowBlockers replaces the items. The range
                 // check covers a new list that is shorter than the old one.
                 if (list.SelectedIndex >= 0 && list.SelectedIndex < blockers.Length)
@@ -218,7 +220,7 @@ public partial class MainWindow : Window
             {
                 currentVeto = exception;
                 initialSearch = null;
-                if (list.SelectedIndex >= 0 && list.SelectedIndex < exception.Blockers.Count)
+                if (list.SelectedIndex >= 0 && list.SelectedIndex < exception.Blockers.Length)
                     initialSearch = exception.Blockers[list.SelectedIndex].Path;
                 ShowBlockers(exception.Blockers);
                 status.Text = "Todavía hay archivos en uso.";
@@ -238,7 +240,7 @@ public partial class MainWindow : Window
         };
         close = form.Action("Cerrar aplicación", async () =>
         {
-            var blocker = list.SelectedItem as BlockingProcess;
+            var blocker = list.SelectedItem as VolumeBlocker;
             // With nothing selected, the user is warned and the list is checked again.
             if (blocker is null)
             {
@@ -250,22 +252,21 @@ public partial class MainWindow : Window
             System.Diagnostics.Process? process = null;
             try
             {
-                processId = blocker.Pid;
+                processId = (int)blocker.Pid;
                 process = System.Diagnostics.Process.GetProcessById(processId);
                 // The warning only informs. Explorer is still closed after it is acknowledged.
                 if (string.Equals(process.ProcessName, "explorer", StringComparison.OrdinalIgnoreCase))
                     ThemedMessage.Show(form, "Explorer será cerrado. La barra, el escritorio y las ventanas abiertas desaparecerán hasta que lo reinicies desde el Administrador de tareas o cierres sesión.", "Explorer afecta toda la sesión", MessageBoxButton.OK, MessageBoxImage.Warning);
-                // A polite close is tried first. If it is declined, the whole process tree is
-                // killed.
-                if (!SystemProcesses.RequestClose(process))
-                    process.Kill(true);
+                // Only a polite close is requested. RestartManager first re-checks that the process
+                // still holds the file, and refuses system and critical processes.
+                await RestartManager.Close(blocker, device, false);
             }
             catch (ArgumentException)
             {
             }
             catch (Exception exception)
             {
-                ThemedMessage.Show(form, $"Windows no permitió cerrar «{blocker.Name}»: {exception.Message}", "Cierre rechazado", MessageBoxButton.OK, MessageBoxImage.Warning);
+                ThemedMessage.Show(form, $"Windows no permitió cerrar «{blocker.Name}»: {EjectionFeedback.ActionFailure(exception)}", "Cierre rechazado", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             finally
             {
@@ -313,7 +314,7 @@ public partial class MainWindow : Window
         }, true, true, false);
         list.SelectionChanged += (_, _) =>
         {
-            if (list.SelectedItem is BlockingProcess process)
+            if (list.SelectedItem is VolumeBlocker process)
             {
                 details.Visibility = Visibility.Visible;
                 path.Text = process.Path;
@@ -330,7 +331,7 @@ public partial class MainWindow : Window
             {
                 for (int index = 0; index < list.Items.Count; index++)
                 {
-                    if (list.Items[index] is BlockingProcess process && string.Equals(process.Path, initialSearch, StringComparison.OrdinalIgnoreCase))
+                    if (list.Items[index] is VolumeBlocker process && string.Equals(process.Path, initialSearch, StringComparison.OrdinalIgnoreCase))
                     {
                         list.SelectedIndex = index;
                         break;
@@ -467,7 +468,9 @@ public partial class MainWindow : Window
         var id = SelectedProfile?.Id;
         Dashboard.Replace(model.Profiles, model.Preferences.Profiles.Select(profile => profile with
         {
-            TrayVisible = ShowMappingInTray(new(profile.Url, profile.UserName, profile.Persistent, profile.StorageUser, profile.StoragePass))
+            // A notice left by Connect wins over the state of the matching live mapping.
+            Status = connectionNotices.GetValueOrDefault(profile.Id) ?? model.Mappings.FirstOrDefault(mapping => Matches(profile, mapping))?.Status ?? profile.Status,
+            DisplayLetter = model.Mappings.FirstOrDefault(mapping => Matches(profile, mapping))?.Letter ?? profile.Letter
         }));
         if (id is not null)
             Profiles.SelectedItem = model.Profiles.FirstOrDefault(item => item.Id == id);

@@ -54,104 +54,39 @@ public partial class MainWindow : Window
         var letterStatus = form.Note("");
         var letter = new ComboBox();
         form.Add("Letra de unidad", letter);
-        var preferred = form.Check("Conservar la letra como preferida");
-        var updatingFields = false;
+        var preferred = form.Check("Conservar la letra como preferida", false);
         var mounts = new ComboBox();
         form.Add("Puntos de montaje actuales", mounts);
         var info = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4) };
         form.Add("Sistema de archivos y capacidad", new ContentControl { Content = info });
+        var fields = new dw { aiw = this, form = form, choices = choices, selector = selector, label = label,
+            letter = letter, preferred = preferred, mounts = mounts, info = info, letterStatus = letterStatus,
+            pendingPreferences = pendingPreferences, pendingLetters = pendingLetters };
 
-        selector.SelectionChanged += (_, _) =>
-        {
-            if (selector.SelectedItem is not Volume item)
-                return;
-            // updatingFields stays true while the fields are refilled. Setting preferred.IsChecked
-            // raises Checked/Unchecked, and replacing letter's items raises SelectionChanged.
-            // Without the flag, TogglePreferred would rebuild the list a second time and the
-            // letter handler would record pending changes the user never made.
-            updatingFields = true;
-            label.Text = item.Name;
-            // A preference counts only when it is exactly two characters, such as "E:". An unsaved
-            // edit in pendingPreferences takes precedence over the stored preference.
-            preferred.IsChecked = pendingPreferences.TryGetValue(item.Id, out var value)
-                ? value.Length == 2
-                : model.For(device).PreferredLetters.TryGetValue(item.Id, out value!) && value.Length == 2;
-            // Letters already in use are taken from pending edits first and current roots
-            // otherwise. Trimming and keeping only two-character values leaves bare letters ("F:\"
-            // becomes "F:") and drops folder mounts and empty roots.
-            var assigned = model.Volumes
-                .Select(candidate => pendingLetters.TryGetValue(candidate.Id, out var pending) ? pending : candidate.Root)
-                .Select(root => root.TrimEnd('\\'))
-                .Where(root => root.Length == 2);
-            var available = VolumeInventory.AvailableLetters(item,
-                model.Preferences.ReservedLetters + item.Root[..1],
-                assigned,
-                preferred.IsChecked == true ? value : null);
-            letter.ItemsSource = available;
-            letter.SelectedItem = available.Contains(value, StringComparer.OrdinalIgnoreCase) ? value :
-                VolumeInventory.IsLetter(item.Root) ? item.Root[..2] : null;
-            letter.IsEnabled = !item.Protected && available.Count != 0;
-            letterStatus.Text = DescribeVolumeLetters(item, value, model.Preferences.ReservedLetters,
-                assigned.Append(item.Root));
-            info.Text = string.Join(Environment.NewLine, $"Tipo: {item.Kind}", $"Sistema de archivos: {item.FileSystem}",
-                $"Capacidad: {Format(item.Size)}", $"Libre: {Format(item.Free)}", $"Asociación única: {item.Stable}");
-            mounts.ItemsSource = item.MountPaths;
-            mounts.SelectedIndex = item.MountPaths.Length == 0 ? -1 : 0;
-            updatingFields = false;
-        };
-        preferred.Checked += TogglePreferred;
-        preferred.Unchecked += TogglePreferred;
-        void TogglePreferred(object? sender, RoutedEventArgs _)
-        {
-            if (selector.SelectedItem is not Volume item || updatingFields)
-                return;
-            // This handler reads only the stored preference and ignores pendingPreferences, unlike
-            // the selection handler above.
-            var selected = model.For(device).PreferredLetters.TryGetValue(item.Id, out var saved) ? saved : null;
-            var assigned = model.Volumes
-                .Select(candidate => pendingLetters.TryGetValue(candidate.Id, out var pending) ? pending : candidate.Root)
-                .Select(root => root.TrimEnd('\\'))
-                .Where(root => root.Length == 2);
-            var choices = VolumeInventory.AvailableLetters(item,
-                model.Preferences.ReservedLetters + item.Root[..1], assigned,
-                preferred.IsChecked == true ? selected : null);
-            letter.ItemsSource = choices;
-            letter.SelectedItem = choices.Contains(selected, StringComparer.OrdinalIgnoreCase) ? selected :
-                VolumeInventory.IsLetter(item.Root) ? item.Root[..2] : null;
-            letter.IsEnabled = !item.Protected && choices.Count != 0;
-        }
-        var selected = SelectedVolume;
+        selector.SelectionChanged += fields.SelectorSelectionChanged;
+        preferred.Checked += fields.PreferredClick;
+        preferred.Unchecked += fields.PreferredClick;
+        fields.selected = SelectedVolume!;
         // FindIndex returns -1 when the previously selected volume is not on this device, so the
         // check below falls back to the first volume. The list is non-empty because of the early
         // return above. Setting the index fires SelectionChanged, which fills every field.
-        selector.SelectedIndex = selected != null ? choices.FindIndex(item => item.Id == selected.Id) : 0;
+        selector.SelectedIndex = fields.selected != null ? choices.FindIndex(fields.IsSelected) : 0;
         if (selector.SelectedIndex < 0)
             selector.SelectedIndex = 0;
         // The editing actions are enabled when at least one volume on the device is not Protected.
         var protectedVolume = choices.Any(item => !item.Protected);
-        form.Action("Aplicar etiqueta", () => RenameVolume(device, (Volume)selector.SelectedItem, label.Text),
+        form.Action("Aplicar etiqueta", fields.ChangeLabel,
             protectedVolume, false, false);
-        form.Action("Montar en carpeta NTFS…", () => MountVolume(device, (Volume)selector.SelectedItem),
+        form.Action("Montar en carpeta NTFS…", fields.Browse,
             protectedVolume, false, false);
         form.Action("Quitar punto de montaje seleccionado",
-            () => RemoveMount(device, (Volume)selector.SelectedItem, (string)mounts.SelectedItem),
+            fields.RemoveMount,
             protectedVolume, false, false);
-        form.Action("Explorar unidad", () => OpenAsync(((Volume)selector.SelectedItem).Root),
+        form.Action("Explorar unidad", fields.OpenSelected,
             true, false, false);
-        // This handler is attached only after the initial selection at 114 has filled the form, so
+        // This handler is attached only after the initial selection has filled the form, so
         // opening the editor records no pending letter or preference.
-        letter.SelectionChanged += (_, _) =>
-        {
-            if (updatingFields || letter.SelectedItem is not string value || selector.SelectedItem is not Volume item)
-                return;
-            // A pending preference is stored only while the box is checked. A pending letter is
-            // stored only when it differs from the volume's current root, compared
-            // case-insensitively ("e" matches "E:\" through "E:" plus "\").
-            if (preferred.IsChecked == true)
-                pendingPreferences[item.Id] = value;
-            if (!StringComparer.OrdinalIgnoreCase.Equals(item.Root, $"{value}\\"))
-                pendingLetters[item.Id] = $"{value}\\";
-        };
+        letter.SelectionChanged += fields.LetterSelectionChanged;
     }
 
     internal static string DescribeVolumeLetters(Volume volume, string? preferred, string reserved, IEnumerable<string> assigned)
@@ -334,6 +269,7 @@ public partial class MainWindow : Window
     {
         var preferences = model.For(device);
         var name = DeviceName(device);
+        var quick = new DeviceQuickActions { owner = this, device = device, preferences = preferences, name = name };
         var title = model.Preferences.ShowTrayDeviceNames
             ? name
             : string.Join(" · ", device.Volumes.Select(volume => (volume.Root + " " + volume.Name).Trim()));
@@ -342,26 +278,14 @@ public partial class MainWindow : Window
             title = "Dispositivo extraíble";
         var actions = new List<QuickAction>();
         if (preferences.Portable.Length > 0)
-            actions.Add(new("Abrir aplicación portable de " + name, "▷", () => LaunchOrCopyFiles(device)));
-        actions.Add(new("Propiedades de " + name, "⋯", () => OpenQuickDestination(device.Id, viewAction: () => Edit(device))));
-        actions.Add(new("Ocultar " + name + " del menú", "view", () =>
-        {
-            model.For(device).ShowInTray = false;
-            _ = Run(() => SaveAndRefresh());
-        }, true));
+            actions.Add(new("Abrir aplicación portable de " + name, "▷", quick.LaunchDevice));
+        actions.Add(new("Propiedades de " + name, "⋯", quick.OpenSettings));
+        actions.Add(new("Ocultar " + name + " del menú", "view", quick.ToggleTray, true));
         if (!model.Preferences.ShowTrayVolumes && device.Volumes.Length != 0)
-            actions.Add(new("Abrir un volumen de " + name, "↗", () => OpenQuickDestination(device.Id, device.Volumes.FirstOrDefault()?.Id)));
+            actions.Add(new("Abrir un volumen de " + name, "↗", quick.BrowseDevice));
         if (device.EjectId.Length > 0)
-            actions.Add(new("Expulsar " + name, "⏏", () => { if (Confirm($"¿Expulsar {name}?")) Run(() => Eject(device)); }, false, false, true));
-        var volumeItems = device.Volumes.Select(volume =>
-        {
-            var volumeName = preferences.VolumeNames.TryGetValue(volume.Id, out var alias) && alias.Length > 0
-                ? alias : volume.Name;
-            // TrimEnd removes the gap left by a volume with no root.
-            return new QuickVolume((volume.Root.TrimEnd('\\') + "  " + volumeName).TrimEnd(), Dashboard.DescribeVolume(volume),
-                new QuickAction("Abrir " + volume.Root + " " + volumeName, "↗", () => OpenPath(volume.Root)),
-                VolumeIsEmpty(volume));
-        }).ToArray();
+            actions.Add(new("Expulsar " + name, "⏏", quick.Eject, false, false, true));
+        var volumeItems = device.Volumes.Select(quick.DescribeVolume).ToArray();
         return new QuickEntry(title, device.Summary, Dashboard.DeviceSymbol(device, preferences), actions.ToArray(),
             model.Preferences.ShowTrayVolumes ? volumeItems : [],
             true, DeviceIcon.Decode(preferences.IconImage));
@@ -379,7 +303,7 @@ public partial class MainWindow : Window
             {
                 new QuickAction("Abrir " + mapping.Letter, "↗", () => RunQuick(() => OpenAsync(MappingPath(mapping)))),
                 new QuickAction("Desconectar " + mapping.Letter, "×",
-                    () => RunQuick(() => Disconnect(mapping), true, "Desconectando " + mapping.Letter + "…")),
+                    () => RunQuick(() => Disconnect(mapping, false), true, "Desconectando " + mapping.Letter + "…")),
             }
             : new[]
             {

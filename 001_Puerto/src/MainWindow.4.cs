@@ -287,11 +287,8 @@ public partial class MainWindow : Window
             {
                 // Progress is created on the UI thread, so its callback runs on the dispatcher and
                 // can touch the animation window.
-                var downloaded = await UpdateFeed.Download(release, new Progress<int?>(percentage =>
-                {
-                    if (percentage is { } value) animation.Progress(value);
-                    else animation.Indeterminate();
-                }), cancellation);
+                var downloaded = await UpdateFeed.Download(release, new Progress<int?>(
+                    new OperationProgress { cancellation = cancellation, animation = animation }.ReportPercent), cancellation);
                 // A download that finishes after the window closed is deleted rather than kept.
                 if (cancellation.IsCancellationRequested) { UpdateFeed.Discard(downloaded); return; }
                 downloadedInstaller = downloaded;

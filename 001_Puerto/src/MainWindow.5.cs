@@ -278,15 +278,7 @@ public partial class MainWindow
         {
             trial = cancellation;
             CancelTest.Visibility = Visibility.Visible;
-            await Run(async () =>
-            {
-                BenchmarkResult result = await Task.Run(() => new DiskBenchmark().Test(
-                    volume.Root, cancellation.Token));
-                // Example: 104857600 bytes/s ÷ 1048576 = 100 MiB/s.
-                double mibPerSecond(long bytes) => bytes / 1048576D;
-                MessageBox.Show(this, $"Lectura: {mibPerSecond(result.ReadBytesPerSecond):F0} MiB/s\nEscritura: {mibPerSecond(result.BytesPerSecond):F0} MiB/s\nLatencia: {result.Latency:F1} ms",
-                    "Prueba de velocidad", MessageBoxButton.OK, MessageBoxImage.Information);
-            });
+            await Run(() => Benchmark(volume, cancellation));
         }
         finally
         {
@@ -453,9 +445,11 @@ public partial class MainWindow
                     throw new Win32Exception(failure);
                 }
             }
-            Profile profile = new(old?.Id ?? Guid.NewGuid(), "", "", name.Text, user.Text, restore.IsChecked == true,
-                showInTray.IsChecked == true);
-            string normalized = profile.NormalizeUnc(unc.Text);
+            Profile profile = new(old?.Id ?? Guid.NewGuid(), name.Text, unc.Text,
+                letter.SelectedItem is "Automática" ? "" : (string)letter.SelectedItem, user.Text, restore.IsChecked == true)
+            { ShowInTray = showInTray.IsChecked == true };
+            profile = Network.Validate(profile);
+            string normalized = profile.Unc;
             void Apply()
             {
                 // Replaces by Id, so editing keeps a single entry per profile.
@@ -488,20 +482,20 @@ public partial class MainWindow
                 }
                 else
                 {
-                    string expected = ((string)letter.SelectedItem).TrimEnd(':');
+                    string expected = (string)letter.SelectedItem;
                     profile = profile with { Letter = expected };
                     // When the letter is unchanged and the live mapping already points at this
                     // UNC, only the logon credential is changed and no remap happens.
                     if (old is not null && string.Equals(letter.SelectedItem as string, current, StringComparison.Ordinal) &&
                         Mapping.Query(expected) is { } existing &&
-                        existing.Available && Enumerable.Single(model.Mappings, m => m.Letter == expected) is var active &&
+                        existing.Active && Enumerable.Single(model.Mappings, m => m.Letter == expected) is var active &&
                         (existing.Unc.Equals(profile.Unc, StringComparison.OrdinalIgnoreCase) ||
                          active.Unc.Equals(profile.Unc, StringComparison.OrdinalIgnoreCase)))
                     {
                         await Task.Run(() =>
                         {
                             Probe(normalized);
-                            Network.ChangeLogon(profile.Credential, secret, remember.IsChecked == true);
+                            Network.ChangeLogon(profile, secret, remember.IsChecked == true);
                         });
                     }
                     else
@@ -515,8 +509,7 @@ public partial class MainWindow
                         await Task.Run(() =>
                         {
                             Probe(normalized);
-                            Network.Map(profile, secret, remember.IsChecked == true,
-                                expected, old?.Letter ?? "", false, Mapping.Query(expected),
+                            Network.Map(profile, secret, remember.IsChecked == true, Mapping.Query(expected),
                                 model.Preferences.Reserved,
                                 old is { Letter.Length: > 0 } ? Mapping.Query(old.Letter) : null);
                         });

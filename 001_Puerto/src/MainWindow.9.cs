@@ -46,6 +46,10 @@ public record Volume(string Id, string Root, string Name, long Size, long Free)
 
     [JsonIgnore]
     public bool Protected { get; init; }
+
+    /// <summary>The drive letter of Root, such as "E:", or "" when Root is a folder or a volume id.</summary>
+    [JsonIgnore]
+    public string Letter => VolumeInventory.IsLetter(Root) ? Root[..2] : "";
 }
 
 public record Device(string Id, string Name, string Bus, string EjectId, Volume[] Volumes)
@@ -105,4 +109,9 @@ public record Mapping(string Letter, string Unc, bool Active, bool Persistent)
 
     [JsonIgnore]
     public string Status => Active ? "Conectada" : "Recordada";
+
+    /// <summary>
+    /// The live mapping under a letter such as "E:", or null when there is none.
+    /// </summary>
+    public static Mapping? Query(string letter) => Network.List().FirstOrDefault(mapping => mapping.Letter == letter);
 }

@@ -246,19 +246,19 @@ public partial class MainWindow : Window
             await Task.Run(() =>
             {
                 ExportedTheme theme = LocalStore.LoadTheme(dialog.FileName);
-                model.Preferences.DarkMode = theme.DarkMode;
+                model.Preferences.Dark = theme.Dark;
                 model.Preferences.Accent = theme.Accent;
                 model.Preferences.BlackLime = theme.BlackLime;
                 LocalStore.Save(model.Preferences, LocalStore.Location);
             });
-            Dark.IsChecked = model.Preferences.DarkMode;
+            Dark.IsChecked = model.Preferences.Dark;
             // Setting the text raises AccentChanged, and the preferences already hold the imported
             // values by then.
             AccentHex.Text = model.Preferences.Accent;
             BlackLime.IsChecked = model.Preferences.BlackLime;
-            // Index 1 is the BlackLime tray look and index 0 the other.
-            TrayLook.SelectedIndex = model.Preferences.BlackLime ? 1 : 0;
-            ApplyAppearance();
+            // Index 2 is the dark tray look, which black-and-lime needs; index 0 follows the window.
+            TrayLook.SelectedIndex = model.Preferences.BlackLime ? 2 : 0;
+            ApplyPalette(model.Preferences.Dark, model.Preferences.Accent, model.Preferences.BlackLime);
             model.Status = "Tema importado y aplicado.";
         });
     }

@@ -100,18 +100,18 @@ public partial class MainWindow : Window
 		var colors = ThemePalette.Create(model.Preferences.Dark, model.Preferences.Accent, model.Preferences.BlackLime);
 		menuRenderer = new TrayRenderer(colors);
 		menu = new Forms.ContextMenuStrip { Renderer = menuRenderer, ShowImageMargin = true, Padding = new(4, 5, 4, 5) };
-		symbols = new(StringComparer.Ordinal);
-		menu.Disposed += (_, _) => { foreach (var image in symbols.Values) image.Dispose(); symbols.Clear(); };
+		var images = symbols = new Dictionary<string, System.Drawing.Bitmap>(StringComparer.Ordinal);
+		menu.Disposed += (_, _) => { foreach (var image in images.Values) image.Dispose(); images.Clear(); };
 		MenuTitle("USB Extracción segura");
 		if (availableUpdate is { } update)
 		{
-			MenuItem($"Descargar actualización {update.Version}", "download", (_, _) => UpdateApp());
+			MenuItem($"Descargar actualización {update.Version}", "download", async (_, _) => await DownloadAvailableUpdate());
 			menu.Items.Add(new Forms.ToolStripSeparator());
 		}
-		MenuItem("Abrir administrador", "view", (_, _) => ShowFromTray());
+		MenuItem("Abrir administrador", "view", (_, _) => ShowPanel());
 		MenuItem("Configuración", "settings", (_, _) => { Show(); WindowState = WindowState.Normal; Activate(); Navigation.SelectedIndex = 2; });
-		MenuItem("Acerca de", "info", (_, _) => Brand.ShowAbout(this));
-		MenuItem("Exportar configuración…", "open", (_, _) => SettingsTransfer.Export(this));
+		MenuItem("Acerca de", "info", (_, _) => { ShowPanel(); ShowAbout(); });
+		MenuItem("Exportar configuración…", "open", (_, _) => ExportClick(this, new RoutedEventArgs()));
 		var visibleDevices = model.Inventory.Where(model.InTray).ToArray();
 		if (visibleDevices.Length > 0 || recoverableDevices.Length > 0)
 		{
@@ -123,9 +123,9 @@ public partial class MainWindow : Window
 			var settings = model.For(device);
 			var item = MenuItem(settings.Name.Length > 0 ? settings.Name : device.Name, Dashboard.DeviceSymbol(device, settings), null, settings.IconImage);
 			foreach (var volume in device.Volumes)
-				item.DropDownItems.Add(MenuItem("Abrir " + volume.Root, "open", async (_, _) => await Run(() => OpenAsync(volume.Root)), null));
+				item.DropDownItems.Add(MenuItem("Abrir " + volume.Root, "open", OpenVolumeHandler(volume), null));
 			if (settings.Portable.Length > 0)
-				item.DropDownItems.Add(MenuItem("Abrir portable", "play", async (_, _) => await VolumeOperation.LaunchPortable(device, settings, this), null));
+				item.DropDownItems.Add(MenuItem("Abrir portable", "play", async (_, _) => await Run(() => Task.Run(() => Launch(device, settings.Portable))), null));
 			// Devices without an eject node get no Expulsar entry.
 			if (device.EjectId != "")
 				item.DropDownItems.Add(MenuItem("Expulsar", "eject", async (_, _) => await EjectMany([device]), null));
@@ -134,11 +134,7 @@ public partial class MainWindow : Window
 		}
 		foreach (var recovery in recoverableDevices)
 		{
-			MenuItem("Reconectar " + DeviceName(recovery.Device), "return", async (_, _) =>
-			{
-				if (await DeviceControl.RunPnp("/restart-device", recovery.Device.NodeId) == PnpResult.RestartRequired)
-					model.Status = DeviceControl.RebootNotice;
-			});
+			MenuItem("Reconectar " + DeviceName(recovery.Device), "return", ReactivateHandler(recovery));
 		}
 		if (model.Profiles.Any(profile => profile.ShowInTray))
 		{
@@ -148,15 +144,15 @@ public partial class MainWindow : Window
 		foreach (var profile in model.Profiles.Where(profile => profile.ShowInTray))
 		{
 			var item = MenuItem(profile.Name, "network", null, null);
-			item.DropDownItems.Add(MenuItem("Conectar", "network", async (_, _) => await ConnectProfiles([profile]), null));
-			foreach (var mapping in model.Mappings.Where(mapping => mapping.ProfileId == profile.Id))
+			item.DropDownItems.Add(MenuItem("Conectar", "network", ConnectHandler(profile), null));
+			foreach (var mapping in model.Mappings.Where(mapping => BelongsTo(mapping, profile)))
 			{
 				// Inactive mappings add no entries under their profile.
 				if (!mapping.Active)
 					continue;
-				item.DropDownItems.Add(MenuItem("Abrir " + mapping.Letter, "open", async (_, _) => await Run(() => OpenAsync(MappingPath(mapping))), null));
+				item.DropDownItems.Add(MenuItem("Abrir " + mapping.Letter, "open", OpenMappingHandler(mapping), null));
 				if (mapping.Letter.Length > 0)
-					item.DropDownItems.Add(MenuItem("Desconectar " + mapping.Letter, "stop", async (_, _) => await Run(() => Network.Delete(mapping.Letter)), null));
+					item.DropDownItems.Add(MenuItem("Desconectar " + mapping.Letter, "stop", DisconnectHandler(mapping), null));
 			}
 			TrayMenu(item);
 			menu.Items.Add(item);
@@ -259,7 +255,7 @@ public partial class MainWindow : Window
 			{
 				if (model.Preferences.Automation)
 					await Task.Run(() => Launch(device, settings.BeforeEject, true, false));
-				var message = await EjectWithOptions(device);
+				var message = await EjectDevice(device);
 				output.Add(device.Name + " · " + message);
 				ejected.Add(device);
 				// Recorded so the next Refresh does not announce this removal a second time.
@@ -339,7 +335,7 @@ public partial class MainWindow : Window
 		if (SelectedDevice is not { } device)
 			return;
 		var old = model.For(device);
-		var form = new Editor(this, "Propiedades del dispositivo", true, model.Preferences.Dark, hotkeys: false);
+		var form = new Editor(this, "Propiedades del dispositivo", true, model.Preferences.Dark);
 		form.Section("Información");
 		form.Note($"{device.Name}\nConexión {device.Bus}\n{device.Id}");
 		form.Note(device.EjectId.Length > 0 ? "Windows ofrece expulsión segura para este dispositivo." : "Windows no ofrece extracción segura para este dispositivo.");
@@ -359,7 +355,7 @@ public partial class MainWindow : Window
 			}
 			var image = new System.Windows.Controls.Image
 			{
-				Source = TrayRenderer.PngSource(data), Width = 32, Height = 32,
+				Source = DeviceIcon.Decode(data), Width = 32, Height = 32,
 				SnapsToDevicePixels = true, Stretch = System.Windows.Media.Stretch.None,
 				VerticalAlignment = VerticalAlignment.Center,
 			};
@@ -421,8 +417,8 @@ public partial class MainWindow : Window
 		var hasTrueCrypt = CryptoTool.Locate() != null;
 		form.Note(hasTrueCrypt ? "TrueCrypt está disponible en este equipo."
 			: "TrueCrypt no está instalado en una ubicación compatible.");
-		form.Action("Montar con TrueCrypt", () => CryptoTool.Open(device, this), hasTrueCrypt, false, false);
-		form.Action("Desmontar con TrueCrypt", () => CryptoTool.Close(device, this), hasTrueCrypt, false, false);
+		form.Action("Montar con TrueCrypt", () => TrueCrypt(false, form), hasTrueCrypt, false, false);
+		form.Action("Desmontar con TrueCrypt", () => TrueCrypt(true, form), hasTrueCrypt, false, false);
 		form.SaveChanges = async () =>
 		{
 			// Drive letters are read once, before any mount in this save changes them.
@@ -448,13 +444,16 @@ public partial class MainWindow : Window
 								|| ((!letters.Contains(letter, StringComparer.OrdinalIgnoreCase)
 									|| letter.Equals(volume.Letter, StringComparison.OrdinalIgnoreCase))
 									&& !letter.Equals(appliedLetters.GetValueOrDefault(volume.Id), StringComparison.OrdinalIgnoreCase)))
+							{
 								Storage.Mount(volume, letter, reserved: model.Preferences.Reserved);
+								appliedLetters[volume.Id] = letter;
+							}
 						}
 						if (desiredPreferences.TryGetValue(volume.Id, out var preferred))
 						{
 							// An empty preference means "no preferred letter": the entry is
 							// dropped so it is not saved again.
-							if (preferred.Length == 0)
+							if (string.IsNullOrEmpty(preferred))
 							{
 								if (volume.Root.StartsWith(appliedLetters.GetValueOrDefault(volume.Id, ""), StringComparison.OrdinalIgnoreCase))
 									Storage.FreeLetter(
@@ -492,10 +491,11 @@ public partial class MainWindow : Window
 			catch (IOException ex) { throw new AggregateException(ex.Message); }
 			// This is reached only if every mount above succeeded. An IOException leaves the
 			// stored preferred letters unchanged.
-			model.Preferences.PreferredLetters.Clear();
+			foreach (var id in pendingPreferences.Keys)
+				model.Preferences.PreferredLetters.Remove(id);
 			foreach (var preferred in desiredPreferences)
 				model.Preferences.PreferredLetters[preferred.Key] = preferred.Value;
-			model.Save();
+			Save();
 			var desired = new DevicePreferences { Name = name.Text.Trim(), Icon = icon.Text.Trim(),
 				IconImage = iconData, Hidden = hide.IsChecked == true,
 				Portable = portable.Text.Trim(), OnConnect = connect.Text.Trim(), BeforeEject = before.Text.Trim(), AfterEject = after.Text.Trim() };
@@ -504,7 +504,7 @@ public partial class MainWindow : Window
 			if (JsonSerializer.Serialize(desired) != JsonSerializer.Serialize(old))
 			{
 				model.Preferences.Devices[device.Id] = desired;
-				model.Save();
+				Save();
 				UpdateTray();
 			}
 			await Refresh();

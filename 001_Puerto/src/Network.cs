@@ -12,6 +12,10 @@ public static class Network
 {
     const uint UpdateProfile = 0x00000001, Temporary = 0x00000004;
 
+    /// <summary>The drive letters in use right now, local and mapped, as "E:".</summary>
+    public static string[] LogicalDrives() =>
+        [.. Environment.GetLogicalDrives().Select(drive => drive.TrimEnd('\\'))];
+
     public static Mapping[] List()
     {
         var mappings = new Dictionary<string, Mapping>(StringComparer.OrdinalIgnoreCase);
@@ -123,6 +127,39 @@ public static class Network
             throw new CredentialConflict($"Windows detectó credenciales incompatibles para el mismo servidor (1219). {(sessions.Length == 0 ? "Windows no enumeró las sesiones afectadas." : "Sesiones visibles: " + string.Join(", ", sessions.Select(mapping => mapping.Display)) + ".")}", sessions, error);
         }
         return label;
+    }
+
+    /// <summary>
+    /// A remembered password is stored under the profile's credential only after the connection
+    /// succeeds.
+    /// </summary>
+    public static string Connect(Profile profile, string? password, bool remember, string reserved)
+    {
+        var letter = Connect(profile, password, reserved);
+        if (remember && password is not null) Credentials.Save(profile, password);
+        return letter;
+    }
+
+    /// <summary>
+    /// The live mapping stays as it is; a remembered password replaces the stored credential that
+    /// the next connection of the profile uses.
+    /// </summary>
+    public static void ChangeLogon(Profile profile, string? password, bool remember)
+    {
+        if (remember && password is not null) Credentials.Save(profile, password);
+    }
+
+    /// <summary>
+    /// Moves the profile to its letter. The profile's previous mapping and a mapping of another
+    /// share under the target letter are removed first, so neither is restored at logon nor keeps
+    /// the letter occupied.
+    /// </summary>
+    public static string Map(Profile profile, string? password, bool remember, Mapping? current, string reserved, Mapping? previous)
+    {
+        profile = Validate(profile);
+        if (previous is not null && previous.Letter != profile.Letter) Disconnect(previous, true);
+        if (current is not null && !current.Unc.Equals(profile.Unc, StringComparison.OrdinalIgnoreCase)) Disconnect(current, true);
+        return Connect(profile, password, remember, reserved);
     }
 
     public static void Disconnect(string letter, bool forget)

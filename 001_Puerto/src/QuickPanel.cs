@@ -91,7 +91,7 @@ internal sealed class QuickPanel : Window {
   /// Only the content and footer are disabled. Header actions stay usable while an operation is
   /// pending.
   /// </summary>
-  public void SetOperation(string message, bool pending) { busy = pending; operation.Text = message ?? ""; operation.Visibility = string.IsNullOrEmpty(message) ? Visibility.Collapsed : Visibility.Visible; content.IsEnabled = actions.IsEnabled = hidden.IsEnabled = !pending; }
+  public void SetOperation(string? message, bool pending = false) { busy = pending; operation.Text = message ?? ""; operation.Visibility = string.IsNullOrEmpty(message) ? Visibility.Collapsed : Visibility.Visible; content.IsEnabled = actions.IsEnabled = hidden.IsEnabled = !pending; }
   /// <summary>
   /// The flag is set before the base call so that the deferred close checks and the re-anchoring
   /// skip a window that is already closing.

@@ -65,7 +65,7 @@ public static class Storage
             if (secondary || systemDisks.Length == 0 || systemDisplayDisks.Contains(eject))
                 eject = "";
             devices.Add(new Device(disk.Id, disk.Name, disk.Bus, eject,
-                [.. allVolumes.Where(v => v.Disk == disk.Number)
+                [.. allVolumes.Where(v => v.Number == disk.Number)
                               .Select(v => v.Volume with { Protected = secondary || systemDisks.Length == 0 })])
             { InventoryOnly = secondary });
         }
@@ -169,7 +169,7 @@ public static class Storage
         return blockers;
     }
 
-    public static void Mount(Volume volume, string target, bool replace, string reserved)
+    public static void Mount(Volume volume, string target, bool replace = true, string reserved = "")
     {
         if (volume.Protected || volume.Id == "" || volume.Root.Equals(
             Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase))
@@ -220,6 +220,15 @@ public static class Storage
                 throw new DriveLetterRestoreException(volume.Root, error);
             throw error;
         }
+    }
+
+    /// <summary>
+    /// Releases a drive letter such as "E:"; anything that is not a letter is left alone.
+    /// </summary>
+    public static void FreeLetter(string letter)
+    {
+        if (NetworkDrive.IsFormatted(letter, out var drive) && !DeleteVolumeMountPoint(drive + "\\"))
+            throw new Win32Exception(Marshal.GetLastWin32Error());
     }
 
     public static void RenameVolume(Volume volume, string label)

@@ -23,6 +23,11 @@ internal sealed class TrayRenderer : ToolStripProfessionalRenderer
 	private readonly Dictionary<string, MediaColor> colors;
 
 	/// <summary>
+	/// The palette from ThemePalette.Create paints both the items and the base colour table.
+	/// </summary>
+	internal TrayRenderer(Dictionary<string, MediaColor> colors) : base(new TrayColors(colors)) => this.colors = colors;
+
+	/// <summary>
 	/// Disabled items and labels use "Muted"; everything else uses "Ink".
 	/// </summary>
 	internal static Color TextColor(Dictionary<string, MediaColor> colors, bool enabled) =>

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("usbext")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+706da8bc34f769e9acc082226c7fe1a1d8ef7db4")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+2bbde5ba7580ba148e56a40c299dbf32fcaecc7d")]
 [assembly: System.Reflection.AssemblyProductAttribute("usbext")]
 [assembly: System.Reflection.AssemblyTitleAttribute("usbext")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
