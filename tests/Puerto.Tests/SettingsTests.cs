@@ -22,7 +22,7 @@ public sealed class SettingsTests : IDisposable
         Assert.True(loaded.Dark);
         Assert.Equal("XY", loaded.Reserved);
         Assert.Equal("E:", loaded.PreferredLetters[@"\\?\VOLUME{A}\"]);
-        Assert.True(loaded.Devices["usb\\vid_1"].Hidden);
+        Assert.True(loaded.Devices["USB\\VID_1"].Hidden);
         Assert.Single(Directory.GetFiles(folder));
         Assert.False(LocalStore.Load(Path.Combine(folder, "none.json")).Dark);
     }
