@@ -14,7 +14,9 @@ public sealed class InventoryTests
     {
         var model = new Dashboard { Inventory = [Usb("A", Volume(@"E:\")), Usb("B"), Usb("C", Volume(@"F:\"))] };
         model.Preferences.Devices["C"] = new DevicePreferences("Copias", Hidden: true);
+        model.Preferences.Devices["A"] = new DevicePreferences(Icon: "★");
         model.Filter();
+        Assert.Equal(["★", "▣"], model.Devices.Take(2).Select(d => d.Symbol));
         Assert.Equal(["Mostrados en el menú", "Mostrados en el menú", "Ocultos del menú"], model.Devices.Select(d => d.TrayGroup));
 
         model.Preferences.HideEmptyReaders = true;

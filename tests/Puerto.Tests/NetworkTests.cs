@@ -32,4 +32,21 @@ public sealed class NetworkTests
         Credentials.Delete(profile.Credential);
         Assert.Throws<ArgumentException>(() => Credentials.Save(profile, new string('x', 1281)));
     }
+
+    [Fact]
+    public void RememberedPasswordsAreKeptOnlyWhenAsked()
+    {
+        var profile = Profile(@"\\127.0.0.1\prueba-" + Guid.NewGuid().ToString("N"), user: "logon");
+        try
+        {
+            // A connection that fails leaves nothing stored.
+            Assert.ThrowsAny<Exception>(() => Network.Connect(profile, "clave", true, ""));
+            Assert.Null(Credentials.Read(profile.Credential));
+            Network.ChangeLogon(profile, "clave", false);
+            Assert.Null(Credentials.Read(profile.Credential));
+            Network.ChangeLogon(profile, "clave", true);
+            Assert.Equal("clave", Credentials.Read(profile.Credential));
+        }
+        finally { Credentials.Delete(profile.Credential); }
+    }
 }
