@@ -12,13 +12,13 @@ namespace Puerto;
 internal static class DiskInventory
 {
     struct DeviceInterface { public uint Size; public Guid Class; public uint Flags; public nint Reserved; }
-    struct DeviceInfo { public uint Size; public Guid Class; public uint Node; public nint Reserved; }
+    internal struct DeviceInfo { public uint Size; public Guid Class; public uint Node; public nint Reserved; }
     [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern nint SetupDiGetClassDevs(ref Guid classId, string? enumerator, nint parent, uint flags);
     [DllImport("setupapi.dll", SetLastError = true)] static extern bool SetupDiEnumDeviceInterfaces(nint set, nint info, ref Guid classId, uint index, ref DeviceInterface item);
     [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool SetupDiGetDeviceInterfaceDetail(nint set, ref DeviceInterface item, nint detail, uint size, out uint required, ref DeviceInfo info);
-    [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool SetupDiGetDeviceInstanceId(nint set, ref DeviceInfo info, StringBuilder id, uint size, out uint required);
+    [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] internal static extern bool SetupDiGetDeviceInstanceId(nint set, ref DeviceInfo info, StringBuilder id, uint size, out uint required);
     [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool SetupDiGetDeviceRegistryProperty(nint set, ref DeviceInfo info, uint property, out uint kind, byte[] buffer, uint size, out uint required);
-    [DllImport("setupapi.dll")] static extern bool SetupDiDestroyDeviceInfoList(nint set);
+    [DllImport("setupapi.dll")] internal static extern bool SetupDiDestroyDeviceInfoList(nint set);
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern SafeFileHandle CreateFile(string path, uint access, uint share, nint security, uint disposition, uint flags, nint template);
     [DllImport("kernel32.dll", SetLastError = true)] static extern bool DeviceIoControl(SafeFileHandle handle, uint code, byte[]? input, uint inputSize, byte[]? output, uint outputSize, out uint returned, nint overlapped);
     public static List<Disk> Enumerate()
@@ -80,7 +80,7 @@ internal static class DiskInventory
         }
         finally { SetupDiDestroyDeviceInfoList(set); }
     }
-    static string? ReadName(nint set, ref DeviceInfo info, uint property)
+    internal static string? ReadName(nint set, ref DeviceInfo info, uint property)
     {
         var buffer = new byte[2048];
         // Names longer than 2048 bytes make the call fail, and then the next fallback is used.

@@ -14,13 +14,13 @@ public static class Storage
     private static extern int CM_Locate_DevNode(out uint node, string? id, uint flags);
 
     [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Parent")]
-    private static extern int CM_Get_Parent(out uint parent, uint node, uint flags);
+    internal static extern int CM_Get_Parent(out uint parent, uint node, uint flags);
 
     [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Device_ID", CharSet = CharSet.Unicode)]
-    private static extern int CM_Get_Device_ID(uint node, StringBuilder id, int size, uint flags);
+    internal static extern int CM_Get_Device_ID(uint node, StringBuilder id, int size, uint flags);
 
     [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_DevNode_Registry_Property", CharSet = CharSet.Unicode)]
-    private static extern int CM_Get_DevNode_Registry_Property(uint node, uint property, out uint type, out uint value, ref uint size, uint flags);
+    internal static extern int CM_Get_DevNode_Registry_Property(uint node, uint property, out uint type, out uint value, ref uint size, uint flags);
 
     [DllImport("cfgmgr32.dll", EntryPoint = "CM_Request_Device_EjectW", ExactSpelling = true, CharSet = CharSet.Unicode)]
     private static extern int CM_Request_Device_Eject(uint node, out int veto, StringBuilder name, uint length, uint flags);

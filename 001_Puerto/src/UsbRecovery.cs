@@ -37,19 +37,10 @@ internal static class UsbPortRecovery
     const int NoSuchDevNode = 0xD; // CR_NO_SUCH_DEVNODE
     const uint Address = 0x1D; // CM_DRP_ADDRESS, the port number on the parent hub
 
-    [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Parent")]
-    static extern int CM_Get_Parent(out uint parent, uint node, uint flags);
-
-    [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_Device_ID", CharSet = CharSet.Unicode)]
-    static extern int CM_Get_Device_ID(uint node, StringBuilder id, int size, uint flags);
-
-    [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_DevNode_Registry_Property", CharSet = CharSet.Unicode)]
-    static extern int CM_Get_DevNode_Registry_Property(uint node, uint property, out uint type, out uint value, ref uint size, uint flags);
-
     static string? InstanceId(uint node)
     {
         var id = new StringBuilder(512);
-        return CM_Get_Device_ID(node, id, id.Capacity, 0) == 0 ? id.ToString() : null;
+        return Storage.CM_Get_Device_ID(node, id, id.Capacity, 0) == 0 ? id.ToString() : null;
     }
 
     static bool IsUsbDevice(string id) => id.StartsWith(@"USB\VID_", StringComparison.OrdinalIgnoreCase)
@@ -65,9 +56,9 @@ internal static class UsbPortRecovery
             : Topology(device.Id).ParentIds.FirstOrDefault(IsUsbDevice)
               ?? throw new IOException("Windows no indica a qué puerto USB está conectado el dispositivo.");
         uint size = 4;
-        if (DeviceControl.CM_Locate_DevNode(out var node, usb, 0) != 0 || CM_Get_Parent(out var parent, node, 0) != 0
+        if (DeviceControl.CM_Locate_DevNode(out var node, usb, 0) != 0 || Storage.CM_Get_Parent(out var parent, node, 0) != 0
             || InstanceId(parent) is not { } hub
-            || CM_Get_DevNode_Registry_Property(node, Address, out _, out var address, ref size, 0) != 0)
+            || Storage.CM_Get_DevNode_Registry_Property(node, Address, out _, out var address, ref size, 0) != 0)
             throw new IOException("Windows no pudo leer el puerto USB del dispositivo.");
         return new UsbPortIdentity(usb, hub, address);
     }
@@ -76,7 +67,7 @@ internal static class UsbPortRecovery
     {
         var parents = new List<string>();
         if (DeviceControl.CM_Locate_DevNode(out var node, id, 0) == 0)
-            while (CM_Get_Parent(out var parent, node, 0) == 0 && InstanceId(parent) is { } parentId)
+            while (Storage.CM_Get_Parent(out var parent, node, 0) == 0 && InstanceId(parent) is { } parentId)
             {
                 if (parentId.StartsWith(@"USB\", StringComparison.OrdinalIgnoreCase)) parents.Add(parentId);
                 node = parent;
@@ -169,12 +160,8 @@ internal static class DeviceControl
 /// </summary>
 internal static class UsbInventory
 {
-    struct DeviceInfo { public uint Size; public Guid Class; public uint Node; public nint Reserved; }
     [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern nint SetupDiGetClassDevs(nint classId, string? enumerator, nint parent, uint flags);
-    [DllImport("setupapi.dll", SetLastError = true)] static extern bool SetupDiEnumDeviceInfo(nint set, uint index, ref DeviceInfo info);
-    [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool SetupDiGetDeviceInstanceId(nint set, ref DeviceInfo info, StringBuilder id, uint size, out uint required);
-    [DllImport("setupapi.dll", SetLastError = true, CharSet = CharSet.Unicode)] static extern bool SetupDiGetDeviceRegistryProperty(nint set, ref DeviceInfo info, uint property, out uint kind, byte[] buffer, uint size, out uint required);
-    [DllImport("setupapi.dll")] static extern bool SetupDiDestroyDeviceInfoList(nint set);
+    [DllImport("setupapi.dll", SetLastError = true)] static extern bool SetupDiEnumDeviceInfo(nint set, uint index, ref DiskInventory.DeviceInfo info);
 
     /// <summary>
     /// Present devices of the USB enumerator, leaving out the given disks and the USB nodes above
@@ -191,29 +178,22 @@ internal static class UsbInventory
         try
         {
             var found = new List<Device>();
-            var info = new DeviceInfo { Size = (uint)Marshal.SizeOf<DeviceInfo>() };
+            var info = new DiskInventory.DeviceInfo { Size = (uint)Marshal.SizeOf<DiskInventory.DeviceInfo>() };
             for (uint index = 0; SetupDiEnumDeviceInfo(set, index, ref info); index++)
             {
                 var builder = new StringBuilder(512);
-                if (!SetupDiGetDeviceInstanceId(set, ref info, builder, (uint)builder.Capacity, out _)) continue;
+                if (!DiskInventory.SetupDiGetDeviceInstanceId(set, ref info, builder, (uint)builder.Capacity, out _)) continue;
                 var id = builder.ToString();
                 if (storage.Contains(id) || id.StartsWith(@"USB\ROOT_HUB", StringComparison.OrdinalIgnoreCase)
                     || id.Contains("&MI_", StringComparison.OrdinalIgnoreCase)
-                    || (Read(set, ref info, 2) ?? "").Contains(@"USB\Class_09", StringComparison.OrdinalIgnoreCase))
+                    || (DiskInventory.ReadName(set, ref info, 2) ?? "").Contains(@"USB\Class_09", StringComparison.OrdinalIgnoreCase))
                     continue;
                 // Friendly name (12), then device description (0), then the instance id.
-                found.Add(new Device(id, Read(set, ref info, 12) ?? Read(set, ref info, 0) ?? id, "USB", "", [])
+                found.Add(new Device(id, DiskInventory.ReadName(set, ref info, 12) ?? DiskInventory.ReadName(set, ref info, 0) ?? id, "USB", "", [])
                     { InventoryOnly = true });
             }
             return [.. found];
         }
-        finally { SetupDiDestroyDeviceInfoList(set); }
-    }
-
-    static string? Read(nint set, ref DeviceInfo info, uint property)
-    {
-        var buffer = new byte[2048];
-        if (!SetupDiGetDeviceRegistryProperty(set, ref info, property, out _, buffer, (uint)buffer.Length, out uint bytes)) return null;
-        return Encoding.Unicode.GetString(buffer, 0, (int)bytes).TrimEnd('\0');
+        finally { DiskInventory.SetupDiDestroyDeviceInfoList(set); }
     }
 }
