@@ -34,17 +34,3 @@ internal static class CryptoTool
         using (Process.Start(start)) { }
     }
 }
-
-internal static class NetworkDrive
-{
-    /// <summary>
-    /// Reads "E", "E:" or "E:\" as "E:". Anything else is not a letter and is returned as given.
-    /// </summary>
-    internal static bool IsFormatted(string value, out string letter)
-    {
-        var text = value.Trim().TrimEnd('\\').TrimEnd(':');
-        var isLetter = text.Length == 1 && char.IsAsciiLetter(text[0]);
-        letter = isLetter ? char.ToUpperInvariant(text[0]) + ":" : value;
-        return isLetter;
-    }
-}

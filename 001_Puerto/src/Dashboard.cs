@@ -60,6 +60,7 @@ internal sealed class Dashboard : INotifyPropertyChanged
             .Select(device => device with
             {
                 TrayGroup = InTray(device) ? Shown : Hidden,
+                Name = For(device).Name is { Length: > 0 } name ? name : device.Name,
                 Symbol = DeviceSymbol(device, For(device)),
                 CustomIcon = DeviceIcon.Decode(For(device).IconImage),
             });

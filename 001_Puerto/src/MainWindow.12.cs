@@ -22,7 +22,7 @@ public partial class MainWindow : Window
         public Volume selected = null!;
         public bool updatingFields;
         public Dictionary<string, string> pendingLetters = null!;
-        public Dictionary<string, string> pendingPreferences = null!;
+        public Dictionary<string, string?> pendingPreferences = null!;
 
         internal Volume aix() => (Volume)selector.SelectedItem;
 

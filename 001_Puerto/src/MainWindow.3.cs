@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     }
 
     void AddVolumeProperties(Editor form, Device device,
-        Dictionary<string, string> pendingPreferences, Dictionary<string, string> pendingLetters)
+        Dictionary<string, string?> pendingPreferences, Dictionary<string, string> pendingLetters)
     {
         if (device.Volumes.Length == 0)
         {

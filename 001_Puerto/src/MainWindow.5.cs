@@ -389,7 +389,7 @@ public partial class MainWindow
         TextBox name = dialog.Text("Nombre descriptivo", old?.Name ?? "");
         TextBox unc = dialog.Text("Ruta UNC", old?.Unc ?? "");
         // Occupied letters are kept as "E:". The profile's current letter stays in the list even
-        // though its own mapping occupies it.
+        // though its own mapping occupies it; reserved letters are left out.
         HashSet<string> occupied = DriveInfo.GetDrives().Select(drive => drive.Name[..2])
             .Concat(model.Mappings.Select(mapping => mapping.Letter))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -398,7 +398,7 @@ public partial class MainWindow
         {
             ItemsSource = (new[] { "Automática" })
             .Concat(Enumerable.Range('D', 'Z' - 'D' + 1).Select(code => $"{(char)code}:")
-                .Where(candidate => candidate == current || !occupied.Contains(candidate))).ToArray()
+                .Where(candidate => LetterAvailable(candidate, current, occupied))).ToArray()
         };
         dialog.Add("Letra disponible", letter);
         letter.SelectedItem = current.Length > 0 ? current : "Automática";
@@ -457,12 +457,17 @@ public partial class MainWindow
                 model.Preferences.Profiles.Add(profile);
                 Save();
             }
-            // A credential that other profiles share cannot be forgotten. This is checked before
-            // any network work.
+            // A credential that other profiles share cannot be forgotten. This is checked, and the
+            // old credential deleted, before any network work, so a newly remembered password is
+            // saved after it on every save path.
             if (forget.IsChecked == true && old is not null &&
-                model.Profiles.Any(p => p.Id != old.Id && p.Credential == old.Credential))
+                model.Profiles.Any(p => OtherWithCredential(p, old)))
             {
                 throw new InvalidOperationException("Otros perfiles usan esta credencial compartida.");
+            }
+            if (forget.IsChecked == true && old?.Credential is { } credential)
+            {
+                await Task.Run(() => Credentials.Delete(credential));
             }
             // Saving without connecting still probes the path first.
             if (connect.IsChecked != true)
@@ -500,18 +505,13 @@ public partial class MainWindow
                     }
                     else
                     {
-                        // The old credential is deleted only on the remap path, and before Map
-                        // runs.
-                        if (forget.IsChecked == true && old?.Credential is { } credential)
-                        {
-                            await Task.Run(() => Credentials.Delete(credential));
-                        }
                         await Task.Run(() =>
                         {
                             Probe(normalized);
                             Network.Map(profile, secret, remember.IsChecked == true, Mapping.Query(expected),
                                 model.Preferences.Reserved,
-                                old is { Letter.Length: > 0 } ? Mapping.Query(old.Letter) : null);
+                                old is { Letter.Length: > 0 } && Mapping.Query(old.Letter) is { } previous
+                                    && MappedFrom(previous, old) ? previous : null);
                         });
                     }
                 }
@@ -561,7 +561,7 @@ public partial class MainWindow
             Save();
             // Runs after the profile is removed. The credential is deleted only when no remaining
             // profile uses it.
-            if (!model.Profiles.Any(p => p.Credential == profile.Credential))
+            if (!model.Profiles.Any(p => SameCredential(p, profile)))
             {
                 Credentials.Delete(profile.Credential);
             }
@@ -579,7 +579,7 @@ public partial class MainWindow
         await Run(() =>
         {
             // A shared credential is refused before the confirmation is shown.
-            if (model.Profiles.Any(other => other.Id != profile.Id && other.Credential == profile.Credential))
+            if (model.Profiles.Any(other => OtherWithCredential(other, profile)))
             {
                 throw new InvalidOperationException("Otros perfiles usan esta credencial compartida.");
             }

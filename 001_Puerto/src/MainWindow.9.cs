@@ -46,10 +46,6 @@ public record Volume(string Id, string Root, string Name, long Size, long Free)
 
     [JsonIgnore]
     public bool Protected { get; init; }
-
-    /// <summary>The drive letter of Root, such as "E:", or "" when Root is a folder or a volume id.</summary>
-    [JsonIgnore]
-    public string Letter => VolumeInventory.IsLetter(Root) ? Root[..2] : "";
 }
 
 public record Device(string Id, string Name, string Bus, string EjectId, Volume[] Volumes)

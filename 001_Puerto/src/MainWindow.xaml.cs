@@ -93,8 +93,8 @@ public partial class MainWindow : Window
 			|| model.Inventory.Any(model.InTray) || !model.Preferences.HideEmptyTray
 			|| model.Profiles.Any(profile => profile.ShowInTray)
 			|| model.Mappings.Any(ShowMappingInTray);
-		// Only inventory-only devices feed the badge.
-		SetTrayState(TrayBadges.ForInventory(model.Inventory.Where(device => device.InventoryOnly), hasRecovery));
+		// Any device that is not inventory-only makes the badge Ready.
+		SetTrayState(TrayBadges.ForInventory(model.Inventory, hasRecovery));
 		UpdateQuickPanel();
 		var oldMenu = tray.ContextMenuStrip;
 		var colors = ThemePalette.Create(model.Preferences.Dark, model.Preferences.Accent, model.Preferences.BlackLime);
@@ -340,175 +340,37 @@ public partial class MainWindow : Window
 		form.Note($"{device.Name}\nConexión {device.Bus}\n{device.Id}");
 		form.Note(device.EjectId.Length > 0 ? "Windows ofrece expulsión segura para este dispositivo." : "Windows no ofrece extracción segura para este dispositivo.");
 		form.Section("Gestión");
-		var name = form.Text("Nombre", old.Name);
-		var icon = form.Text("Icono (carácter)", old.Icon);
-		byte[]? iconData = old.IconImage;
-		var preview = new ContentControl { Height = 42, HorizontalContentAlignment = HorizontalAlignment.Left };
-		form.Add("Vista previa del icono", preview);
-		void UpdateIconPreview()
-		{
-			if (iconData is not { Length: > 0 } data)
-			{
-				var symbol = icon.Text.Trim();
-				preview.Content = symbol.Length == 4 && Char.IsSurrogatePair(symbol[0], symbol[2]) ? symbol : "🔌";
-				return;
-			}
-			var image = new System.Windows.Controls.Image
-			{
-				Source = DeviceIcon.Decode(data), Width = 32, Height = 32,
-				SnapsToDevicePixels = true, Stretch = System.Windows.Media.Stretch.None,
-				VerticalAlignment = VerticalAlignment.Center,
-			};
-			System.Windows.Media.RenderOptions.SetBitmapScalingMode(image, System.Windows.Media.BitmapScalingMode.NearestNeighbor);
-			preview.Content = image;
-		}
-		// Typed symbols drive the preview only while no image is chosen.
-		icon.TextChanged += (_, _) => { if (iconData == null) UpdateIconPreview(); };
-		UpdateIconPreview();
-		form.Action("Examinar…", async () =>
-		{
-			var dialog = new Microsoft.Win32.OpenFileDialog
-			{
-				Filter = "Imágenes|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.ico|Todos los archivos|*.*",
-			};
-			if (dialog.ShowDialog(this) != true)
-				return;
-			try
-			{
-				var bytes = await System.IO.File.ReadAllBytesAsync(dialog.FileName);
-				var stream = new MemoryStream();
-				var result = ThemedIcons.Render(bytes, stream);
-				if (result != ThemedRender.Ok)
-				{
-					ThemedMessage.Show(this, result == ThemedRender.TooLarge
-						? "Solo se admiten imágenes hasta 8 megabytes."
-						: "El archivo no es una imagen válida.", "Icono inválido");
-					return;
-				}
-				// The bytes are kept only after Render accepted them; rejected files leave the
-				// previous icon in place.
-				iconData = stream.ToArray();
-				UpdateIconPreview();
-			}
-			catch (Exception ex) { ThemedMessage.Show(this, ex.Message, "Icono inválido"); }
-		}, true, false, true);
-		form.Action("Restaurar icono predeterminado", async () =>
-		{
-			iconData = null;
-			UpdateIconPreview();
-		}, true, false, true);
-		var hide = form.Check("Ocultar de la bandeja", old.Hidden);
+		var edit = new DeviceEdit { owner = this, form = form, device = device, old = old, iconData = old.IconImage,
+			pendingLetters = new(StringComparer.OrdinalIgnoreCase), appliedLetters = new(StringComparer.OrdinalIgnoreCase),
+			pendingPreferences = new(StringComparer.OrdinalIgnoreCase) };
+		edit.name = form.Text("Nombre", old.Name);
+		edit.icon = form.Text("Icono (carácter)", old.Icon);
+		edit.preview = new ContentControl { Height = 42, HorizontalContentAlignment = HorizontalAlignment.Left };
+		form.Add("Vista previa del icono", edit.preview);
+		edit.UpdatePreview();
+		edit.icon.TextChanged += edit.IconChanged;
+		form.Action("Examinar…", edit.BrowseIcon, true, false, true);
+		form.Action("Restaurar icono predeterminado", edit.ResetIcon, true, false, true);
+		var hide = edit.hide = form.Check("Ocultar de la bandeja", old.Hidden);
 		// Inventory-only devices cannot be hidden or given autorun paths.
 		hide.IsEnabled = !device.InventoryOnly;
 		form.Section("Autoejecución");
 		form.Note("Las acciones se ejecutan si están habilitadas en Opciones.");
-		var portable = form.Text("Portable (ruta relativa al primer volumen)", old.Portable);
-		var connect = form.Text("Al conectar (ruta relativa)", old.OnConnect);
-		var before = form.Text("Antes de expulsar (ruta relativa)", old.BeforeEject);
-		var after = form.Text("Después de expulsar (ruta local absoluta)", old.AfterEject);
+		var portable = edit.portable = form.Text("Portable (ruta relativa al primer volumen)", old.Portable);
+		var connect = edit.connect = form.Text("Al conectar (ruta relativa)", old.OnConnect);
+		var before = edit.before = form.Text("Antes de expulsar (ruta relativa)", old.BeforeEject);
+		var after = edit.after = form.Text("Después de expulsar (ruta local absoluta)", old.AfterEject);
 		portable.IsEnabled = connect.IsEnabled = before.IsEnabled = after.IsEnabled = !device.InventoryOnly;
 		form.Section("Volúmenes");
-		var pendingPreferences = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
-		var pendingLetters = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
-		var appliedLetters = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
-		AddVolumeProperties(form, device, pendingPreferences, pendingLetters);
+		AddVolumeProperties(form, device, edit.pendingPreferences, edit.pendingLetters);
 		form.Section("Cifrado");
 		// TrueCrypt actions are enabled only when the tool was located.
 		var hasTrueCrypt = CryptoTool.Locate() != null;
 		form.Note(hasTrueCrypt ? "TrueCrypt está disponible en este equipo."
 			: "TrueCrypt no está instalado en una ubicación compatible.");
-		form.Action("Montar con TrueCrypt", () => TrueCrypt(false, form), hasTrueCrypt, false, false);
-		form.Action("Desmontar con TrueCrypt", () => TrueCrypt(true, form), hasTrueCrypt, false, false);
-		form.SaveChanges = async () =>
-		{
-			// Drive letters are read once, before any mount in this save changes them.
-			var letters = await Task.Run(Network.LogicalDrives);
-			// The pending dictionaries are copied so cleared preferences can be removed without
-			// touching the form's state.
-			var desiredPreferences = new Dictionary<string, string>(
-				pendingPreferences, StringComparer.OrdinalIgnoreCase);
-			var requestedLetters = new Dictionary<string, string>(
-				pendingLetters, StringComparer.OrdinalIgnoreCase);
-			// IOException is not AggregateException; preserve its display text.
-			try
-			{
-				await Task.Run(() =>
-				{
-					foreach (var volume in device.Volumes)
-					{
-						if (requestedLetters.TryGetValue(volume.Id, out var pending))
-						{
-							var letter = pending[..1].ToUpperInvariant();
-							// Avoid stealing the currently applied preferred mount.
-							if (!NetworkDrive.IsFormatted(pending, out letter)
-								|| ((!letters.Contains(letter, StringComparer.OrdinalIgnoreCase)
-									|| letter.Equals(volume.Letter, StringComparison.OrdinalIgnoreCase))
-									&& !letter.Equals(appliedLetters.GetValueOrDefault(volume.Id), StringComparison.OrdinalIgnoreCase)))
-							{
-								Storage.Mount(volume, letter, reserved: model.Preferences.Reserved);
-								appliedLetters[volume.Id] = letter;
-							}
-						}
-						if (desiredPreferences.TryGetValue(volume.Id, out var preferred))
-						{
-							// An empty preference means "no preferred letter": the entry is
-							// dropped so it is not saved again.
-							if (string.IsNullOrEmpty(preferred))
-							{
-								if (volume.Root.StartsWith(appliedLetters.GetValueOrDefault(volume.Id, ""), StringComparison.OrdinalIgnoreCase))
-									Storage.FreeLetter(
-										appliedLetters.GetValueOrDefault(volume.Id) ?? "");
-								desiredPreferences.Remove(volume.Id);
-							}
-							else if (!volume.Root.StartsWith(preferred, StringComparison.OrdinalIgnoreCase))
-							{
-								var letter = preferred[..1].ToUpperInvariant();
-								var mounted = appliedLetters.GetValueOrDefault(volume.Id, "");
-								if (!NetworkDrive.IsFormatted(preferred, out letter)
-									|| ((!letters.Contains(letter, StringComparer.OrdinalIgnoreCase)
-										|| letter.Equals(volume.Letter, StringComparison.OrdinalIgnoreCase))
-										&& !letter.Equals(mounted, StringComparison.OrdinalIgnoreCase)))
-								{
-									Storage.Mount(volume, letter, false, model.Preferences.Reserved);
-									if (mounted.Length > 0)
-										try { Storage.FreeLetter(mounted); }  catch (AggregateException)
-										{
-											// Keep the clean mount and selected letter; the
-											// old letter can be released by automount later.
-										}
-								}
-							}
-						}
-						else
-						{
-							if (volume.Root.StartsWith(appliedLetters.GetValueOrDefault(volume.Id, ""), StringComparison.OrdinalIgnoreCase))
-								Storage.FreeLetter(
-									appliedLetters.GetValueOrDefault(volume.Id) ?? "");
-						}
-					}
-				});
-			}
-			catch (IOException ex) { throw new AggregateException(ex.Message); }
-			// This is reached only if every mount above succeeded. An IOException leaves the
-			// stored preferred letters unchanged.
-			foreach (var id in pendingPreferences.Keys)
-				model.Preferences.PreferredLetters.Remove(id);
-			foreach (var preferred in desiredPreferences)
-				model.Preferences.PreferredLetters[preferred.Key] = preferred.Value;
-			Save();
-			var desired = new DevicePreferences { Name = name.Text.Trim(), Icon = icon.Text.Trim(),
-				IconImage = iconData, Hidden = hide.IsChecked == true,
-				Portable = portable.Text.Trim(), OnConnect = connect.Text.Trim(), BeforeEject = before.Text.Trim(), AfterEject = after.Text.Trim() };
-			// Comparing serialized JSON skips the save and the tray rebuild when nothing changed.
-			// Icon bytes serialize as text, so a new image counts as a change.
-			if (JsonSerializer.Serialize(desired) != JsonSerializer.Serialize(old))
-			{
-				model.Preferences.Devices[device.Id] = desired;
-				Save();
-				UpdateTray();
-			}
-			await Refresh();
-		};
+		form.Action("Montar con TrueCrypt", edit.CreateTrueCrypt, hasTrueCrypt, false, false);
+		form.Action("Desmontar con TrueCrypt", edit.OpenTrueCrypt, hasTrueCrypt, false, false);
+		form.SaveChanges = edit.SaveAsync;
 		form.ShowDialog();
 	}
 }

@@ -12,10 +12,6 @@ public static class Network
 {
     const uint UpdateProfile = 0x00000001, Temporary = 0x00000004;
 
-    /// <summary>The drive letters in use right now, local and mapped, as "E:".</summary>
-    public static string[] LogicalDrives() =>
-        [.. Environment.GetLogicalDrives().Select(drive => drive.TrimEnd('\\'))];
-
     public static Mapping[] List()
     {
         var mappings = new Dictionary<string, Mapping>(StringComparer.OrdinalIgnoreCase);

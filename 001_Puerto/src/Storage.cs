@@ -222,15 +222,6 @@ public static class Storage
         }
     }
 
-    /// <summary>
-    /// Releases a drive letter such as "E:"; anything that is not a letter is left alone.
-    /// </summary>
-    public static void FreeLetter(string letter)
-    {
-        if (NetworkDrive.IsFormatted(letter, out var drive) && !DeleteVolumeMountPoint(drive + "\\"))
-            throw new Win32Exception(Marshal.GetLastWin32Error());
-    }
-
     public static void RenameVolume(Volume volume, string label)
     {
         if (volume.Protected || !Current(volume))

@@ -132,17 +132,29 @@ internal static class DeviceControl
 
     internal static async Task<PnpResult> RunPnp(params string[] args)
     {
+        // pnputil needs administrator rights to restart, disable or scan; an unelevated app runs it
+        // through the "runas" verb, which cannot redirect output, so only the exit code comes back.
+        var elevated = Environment.IsPrivilegedProcess;
         var start = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "pnputil.exe"))
         {
-            UseShellExecute = false,
+            UseShellExecute = !elevated,
+            Verb = elevated ? "" : "runas",
+            WindowStyle = ProcessWindowStyle.Hidden,
             CreateNoWindow = true,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true
+            RedirectStandardOutput = elevated,
+            RedirectStandardError = elevated
         };
         foreach (var arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
+        Process process;
+        try { process = Process.Start(start)!; }
+        catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
+        {
+            // Process.Start reports error 1223 when the elevation prompt is declined.
+            throw new IOException("Cambio cancelado. No se concedió el permiso de administrador.", ex);
+        }
+        using var _ = process;
+        var output = elevated ? process.StandardOutput.ReadToEndAsync() : Task.FromResult("");
+        var error = elevated ? process.StandardError.ReadToEndAsync() : Task.FromResult("");
         await process.WaitForExitAsync();
         var text = (await output + await error).Trim();
         // 3010 is ERROR_SUCCESS_REBOOT_REQUIRED: done, but it takes effect after a restart.

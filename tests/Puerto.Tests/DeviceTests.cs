@@ -40,21 +40,6 @@ public sealed class DeviceTests
     }
 
     [Fact]
-    public void LettersAreReadInOneForm()
-    {
-        foreach (var text in new[] { "e", "E:", @" e:\ " })
-        {
-            Assert.True(NetworkDrive.IsFormatted(text, out var letter));
-            Assert.Equal("E:", letter);
-        }
-        Assert.False(NetworkDrive.IsFormatted(@"C:\Montajes\usb", out var folder));
-        Assert.Equal(@"C:\Montajes\usb", folder);
-        // A folder is not a letter, so releasing it touches nothing.
-        Storage.FreeLetter(@"C:\Montajes\usb");
-        Assert.Contains(Path.GetPathRoot(Environment.SystemDirectory)![..2], Network.LogicalDrives());
-    }
-
-    [Fact]
     public void OnlyEjectableDevicesAndPeripheralsMayBeDisabled()
     {
         Assert.True(DeviceControl.CanDisable(new Device(@"USBSTOR\DISK", "Llave", "USB", @"USB\VID_1&PID_2\1", [])));

@@ -17,6 +17,7 @@ public sealed class InventoryTests
         model.Preferences.Devices["A"] = new DevicePreferences(Icon: "★");
         model.Filter();
         Assert.Equal(["★", "▣"], model.Devices.Take(2).Select(d => d.Symbol));
+        Assert.Equal(["Llave A", "Llave B", "Copias"], model.Devices.Select(d => d.Name));
         Assert.Equal(["Mostrados en el menú", "Mostrados en el menú", "Ocultos del menú"], model.Devices.Select(d => d.TrayGroup));
 
         model.Preferences.HideEmptyReaders = true;
@@ -30,6 +31,20 @@ public sealed class InventoryTests
         model.Filter();
         Assert.Equal("Expulsado", model.Devices.Single(d => d.Id == "A").RecoveryStatus);
         Assert.False(model.InTray(Usb("D") with { InventoryOnly = true }));
+    }
+
+    [Fact]
+    public void TrayIsReadyWithADeviceAndTintsItsArtwork()
+    {
+        var reader = Usb("R") with { InventoryOnly = true };
+        Assert.Equal(TrayState.Ready, TrayBadges.ForInventory([reader, Usb("A")], false));
+        Assert.Equal(TrayState.Recovery, TrayBadges.ForInventory([reader], true));
+        using var badges = new TrayBadges();
+        // The green placeholder takes the Recovery teal: blue rises above red.
+        using var image = badges.Get(TrayState.Recovery).ToBitmap();
+        var centre = image.GetPixel(16, 16);
+        Assert.Equal(255, centre.A);
+        Assert.True(centre.B > centre.R + 50, centre.ToString());
     }
 
     [Fact]
