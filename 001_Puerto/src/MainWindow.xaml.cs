@@ -337,7 +337,8 @@ public partial class MainWindow : Window
 		var old = model.For(device);
 		var form = new Editor(this, "Propiedades del dispositivo", true, model.Preferences.Dark);
 		form.Section("Información");
-		form.Note($"{device.Name}\nConexión {device.Bus}\n{device.Id}");
+		// The list row carries the user's name; the hardware name is read from the inventory.
+		form.Note($"{model.Inventory.FirstOrDefault(item => item.Id == device.Id)?.Name ?? device.Name}\nConexión {device.Bus}\n{device.Id}");
 		form.Note(device.EjectId.Length > 0 ? "Windows ofrece expulsión segura para este dispositivo." : "Windows no ofrece extracción segura para este dispositivo.");
 		form.Section("Gestión");
 		var edit = new DeviceEdit { owner = this, form = form, device = device, old = old, iconData = old.IconImage,
