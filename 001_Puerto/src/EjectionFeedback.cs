@@ -16,11 +16,11 @@ static class EjectionFeedback
         // Codes not listed here fall back to advice based on the scan's entries.
         string status = veto.Veto switch
         {
-            11 => "Windows rechazó la expulsión por permisos insuficientes. Prueba desde una sesión autorizada o usa la extracción segura de Windows.",
-            1 or 7 => "Un controlador impide la expulsión. Espera a que termine su operación y pulsa Reintentar.",
+            12 => "Windows rechazó la expulsión por permisos insuficientes. Prueba desde una sesión autorizada o usa la extracción segura de Windows.",
+            1 or 7 or 11 => "Un controlador impide la expulsión. Espera a que termine su operación y pulsa Reintentar.",
             4 => "Un servicio impide la expulsión. Cierra la aplicación que lo usa o espera a que termine su tarea y pulsa Reintentar.",
             2 => "Windows todavía está cerrando el dispositivo. Espera unos segundos y pulsa Reintentar.",
-            6 or 12 => "Windows indica que el dispositivo está en uso. Detén las operaciones sobre sus volúmenes y pulsa Reintentar.",
+            6 => "Windows indica que el dispositivo está en uso. Detén las operaciones sobre sus volúmenes y pulsa Reintentar.",
             8 or 9 or 10 => "Windows indica que el dispositivo no admite la retirada en su estado actual.",
             _ => writer != null
                 ? Writing(writer)
@@ -30,13 +30,13 @@ static class EjectionFeedback
         };
         // The texts for these codes do not name the writer, so its advice is appended. The default
         // arm already includes it.
-        if (writer != null && veto.Veto is 2 or 6 or 12)
+        if (writer != null && veto.Veto is 2 or 6)
         {
             status += "\n\n" + Writing(writer);
         }
         // Added only when a scan was possible and found no entry, and only for codes whose advice
         // is to wait or stop using the drive.
-        if (entries.Length == 0 && veto.CanScan && veto.Veto is 1 or 2 or 4 or 6 or 7 or 12)
+        if (entries.Length == 0 && veto.CanScan && veto.Veto is 1 or 2 or 4 or 6 or 7 or 11)
         {
             status += "\n\nNo se identificó el proceso responsable.";
         }

@@ -173,7 +173,12 @@ public partial class MainWindow : Window
         WControls.Button? close = null;
         WControls.Button? unlock = null;
 
-        void ShowBlockers(IReadOnlyList<VolumeBlocker> blockers) => list.ItemsSource = blockers;
+        // The row whose path matches initialSearch is selected again in the new list.
+        void ShowBlockers(IReadOnlyList<VolumeBlocker> blockers)
+        {
+            list.ItemsSource = blockers;
+            list.SelectedItem = blockers.FirstOrDefault(blocker => string.Equals(blocker.Path, initialSearch, StringComparison.OrdinalIgnoreCase));
+        }
 
         // Rechecks which processes keep files open on the vetoed volume. Cancellation is checked
         // after every await so nothing updates once the dialog has closed.
@@ -202,10 +207,9 @@ public partial class MainWindow : Window
                 // previous veto.
                 if (blockers.Length > 0)
                     currentVeto = new EjectBlockedException(currentVeto.Message, blockers, currentVeto.Veto, currentVeto.FileHint, currentVeto.VetoName);
-                // The path is read by index before ShowBlockers replaces the items. The range
-                // check covers a new list that is shorter than the old one.
-                if (list.SelectedIndex >= 0 && list.SelectedIndex < blockers.Length)
-                    initialSearch = blockers[list.SelectedIndex].Path;
+                // The selected row's path is read before ShowBlockers replaces the items.
+                if (list.SelectedItem is VolumeBlocker selected)
+                    initialSearch = selected.Path;
                 ShowBlockers(blockers);
                 if (blockers.Length == 0)
                     status.Text = "El volumen está libre.";
@@ -220,8 +224,8 @@ public partial class MainWindow : Window
             {
                 currentVeto = exception;
                 initialSearch = null;
-                if (list.SelectedIndex >= 0 && list.SelectedIndex < exception.Blockers.Length)
-                    initialSearch = exception.Blockers[list.SelectedIndex].Path;
+                if (list.SelectedItem is VolumeBlocker selected)
+                    initialSearch = selected.Path;
                 ShowBlockers(exception.Blockers);
                 status.Text = "Todavía hay archivos en uso.";
             }

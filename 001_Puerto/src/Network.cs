@@ -165,21 +165,24 @@ public static class Network
         var result = WNetCancelConnection2(letter, forget ? UpdateProfile : 0, false);
         // 2250 is ignored only when the list confirms nothing that should be removed remains under
         // this letter.
-        if (result is 2250 && !List().Any(mapping => mapping.Letter == letter && (forget || mapping.Active))) return;
+        if (result is 2250 && !List().Any(mapping => Name(mapping) == letter && (forget || mapping.Active))) return;
         Check(result);
     }
 
     /// <summary>
     /// Re-reads the list so a letter reassigned to another share since it was shown is not
-    /// disconnected.
+    /// disconnected. A connection without a letter is found and cancelled by its UNC.
     /// </summary>
     public static void Disconnect(Mapping expected, bool forget)
     {
-        var current = List().FirstOrDefault(mapping => mapping.Letter == expected.Letter);
+        var current = List().FirstOrDefault(mapping => Name(mapping) == Name(expected));
         if (current is null || !current.Unc.Equals(expected.Unc, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException($"Cambió el mapeo {expected.Letter}. Actualiza la lista antes de volver a intentar.");
-        Disconnect(expected.Letter, forget);
+            throw new InvalidOperationException($"Cambió el mapeo {Name(expected)}. Actualiza la lista antes de volver a intentar.");
+        Disconnect(Name(expected), forget);
     }
+
+    // The name List keys a connection by: its letter, or its UNC when it has none.
+    static string Name(Mapping mapping) => mapping.Letter.Length == 0 ? mapping.Unc : mapping.Letter;
 
     /// <summary>
     /// The original status stays in NativeErrorCode, which Connect relies on to catch 1219.

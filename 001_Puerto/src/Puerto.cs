@@ -196,13 +196,17 @@ public static class LocalStore
         { throw new InvalidDataException("Este archivo es un tema. Usa Importar tema desde la sección Temas."); }
         Preferences loaded = JsonSerializer.Deserialize<Preferences>(document.RootElement, Options)
             ?? throw new InvalidDataException("El archivo de preferencias está vacío.");
-        // Deserialization swaps in a dictionary with the default comparer, so it is rebuilt as
+        // Deserialization swaps in dictionaries with the default comparer, so both are rebuilt as
         // case-insensitive. A JSON null becomes empty, and keys differing only by case keep the
         // last value.
         Dictionary<string, string> letters = new(StringComparer.OrdinalIgnoreCase);
         foreach ((string device, string letter) in loaded.PreferredLetters ?? new())
         { letters[device] = letter; }
         loaded.PreferredLetters = letters;
+        Dictionary<string, DevicePreferences> devices = new(StringComparer.OrdinalIgnoreCase);
+        foreach ((string device, DevicePreferences settings) in loaded.Devices ?? new())
+        { devices[device] = settings; }
+        loaded.Devices = devices;
         return loaded;
     }
 

@@ -122,7 +122,7 @@ public static class Storage
             return "Ya puedes desconectar la unidad";
         string[] vetoTypes = ["causa no expuesta", "controlador antiguo", "cierre pendiente", "aplicación",
             "servicio", "archivos abiertos", "dispositivo", "controlador", "operación ilegal", "alimentación",
-            "no extraíble", "privilegios insuficientes", "dispositivo en uso"];
+            "no extraíble", "controlador heredado", "privilegios insuficientes", "dispositivo ya retirado"];
         var fileHint = length.ToString();
         // A veto name containing control characters is discarded rather than shown or used as a
         // hint.

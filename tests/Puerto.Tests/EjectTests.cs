@@ -19,7 +19,7 @@ public sealed class EjectTests
 
         text = EjectionFeedback.Describe(new EjectBlockedException("x", [], 6, "", @"\Device\HarddiskVolume3"), []);
         Assert.EndsWith("No se identificó el proceso responsable.", text);
-        Assert.StartsWith("Windows rechazó la expulsión por permisos", EjectionFeedback.Describe(new EjectBlockedException("x", [], 11), [writer]));
+        Assert.StartsWith("Windows rechazó la expulsión por permisos", EjectionFeedback.Describe(new EjectBlockedException("x", [], 12), [writer]));
     }
 
     [Fact]
