@@ -13,13 +13,13 @@ namespace Puerto;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class dw
+    private sealed partial class VolumeProperties
     {
         internal void RefreshLetterStatus(Volume volume)
         {
-            letterStatus.Text = DescribeVolumeLetters(volume, aiy(volume), aiw.model.Preferences.Reserved,
+            letterStatus.Text = DescribeVolumeLetters(volume, RequestedLetter(volume), owner.model.Preferences.Reserved,
                 DriveInfo.GetDrives().Select(drive => drive.Name)
-                    .Concat(aiw.model.Mappings.Select(mapping => mapping.Letter)));
+                    .Concat(owner.model.Mappings.Select(mapping => mapping.Letter)));
         }
 
         /// <summary>
@@ -29,15 +29,15 @@ public partial class MainWindow : Window
         /// </summary>
         internal async Task UpdateVolume(Func<Volume, Task> action)
         {
-            Volume volume = aix();
+            Volume volume = CurrentVolume();
             if (volume.Protected) throw new IOException("Este volumen se muestra en modo de consulta.");
             string id = volume.Id;
-            await aiw.operations.WaitAsync();
+            await owner.operations.WaitAsync();
             try
             {
                 await action(volume);
-                await aiw.Refresh();
-                if (aiw.model.Inventory.SelectMany(d => d.Volumes)
+                await owner.Refresh();
+                if (owner.model.Inventory.SelectMany(d => d.Volumes)
                     .FirstOrDefault(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) is not { } n)
                     throw new IOException("El volumen ya no aparece en el inventario.");
                 int i = choices.FindIndex(x => x.Id == id);
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
                 selector.SelectedIndex = i;
                 ShowSelectedVolume();
             }
-            finally { aiw.operations.Release(); }
+            finally { owner.operations.Release(); }
         }
 
         internal void ShowSelectedVolume()
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
             if (selector.SelectedItem is not Volume v) return;
             info.Text = $"{v.FileSystem} · {v.Capacity}\n{v.Id}";
             label.Text = v.Name;
-            string? requested = aiy(v);
+            string? requested = RequestedLetter(v);
             RefreshLetterStatus(v);
             // While this flag is set, the letter and preference handlers ignore the events raised
             // by filling the fields below, so refilling never records pending changes.
@@ -64,9 +64,9 @@ public partial class MainWindow : Window
             try
             {
                 string? current = VolumeInventory.IsLetter(v.Root) ? v.Root[..2].ToUpperInvariant() : null;
-                letter.ItemsSource = DriveLetterChoices(current, aiw.model.Preferences.Reserved,
+                letter.ItemsSource = DriveLetterChoices(current, owner.model.Preferences.Reserved,
                     DriveInfo.GetDrives().Select(drive => drive.Name)
-                        .Concat(aiw.model.Mappings.Select(mapping => mapping.Letter)));
+                        .Concat(owner.model.Mappings.Select(mapping => mapping.Letter)));
                 // A pending letter the user picked but has not applied takes precedence over the
                 // volume's current letter.
                 letter.SelectedItem = pendingLetters.GetValueOrDefault(v.Id) ?? current;
@@ -93,7 +93,7 @@ public partial class MainWindow : Window
             // distinct from no pending change. Checking falls back to the requested letter when no
             // letter is selected.
             pendingPreferences[v.Id] = preferred.IsChecked == true
-                ? letter.SelectedItem as string ?? aiy(v)
+                ? letter.SelectedItem as string ?? RequestedLetter(v)
                 : null!;
             RefreshLetterStatus(v);
         }
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         {
             using FolderBrowserDialog folder = new() { Description = "Selecciona una carpeta NTFS vacía" };
             if (folder.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-            await UpdateVolume(volume => aiw.MountWithConsent(volume, folder.SelectedPath, false));
+            await UpdateVolume(volume => owner.MountWithConsent(volume, folder.SelectedPath, false));
         }
 
         internal async Task RemoveMount()
@@ -148,10 +148,10 @@ public partial class MainWindow : Window
                 // saved or pending preference is dropped only when it named the letter being
                 // removed.
                 if (VolumeInventory.IsLetter(path)
-                    && aiw.model.Preferences.PreferredLetters.GetValueOrDefault(volume.Id) == path[..2])
+                    && owner.model.Preferences.PreferredLetters.GetValueOrDefault(volume.Id) == path[..2])
                 {
-                    aiw.model.Preferences.PreferredLetters.Remove(volume.Id);
-                    aiw.Save();
+                    owner.model.Preferences.PreferredLetters.Remove(volume.Id);
+                    owner.Save();
                 }
                 if (VolumeInventory.IsLetter(path)
                     && pendingPreferences.GetValueOrDefault(volume.Id) == path[..2])
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
             });
         }
 
-        internal Task OpenSelected() => OpenAsync(aix().Root);
+        internal Task OpenSelected() => OpenAsync(CurrentVolume().Root);
     }
 
     private sealed class DeviceQuickActions
@@ -274,8 +274,8 @@ public partial class MainWindow : Window
 
     private async Task<string> EjectDevice(Device device)
     {
-        df ejection = new() { device = device, ahb = this };
-        ejection.device = await Task.Run(ejection.ahd);
+        DeviceEjection ejection = new() { device = device, owner = this };
+        ejection.device = await Task.Run(ejection.CurrentTarget);
         // All volumes on one device are ejected together, so the user confirms when there is more
         // than one.
         if (ejection.device.Volumes.Length > 1
@@ -293,11 +293,11 @@ public partial class MainWindow : Window
         string message;
         try
         {
-            message = await ejection.ahe();
+            message = await ejection.EjectAsync();
         }
         catch (EjectBlockedException blocked)
         {
-            string? retried = ShowEjectBlockers(ejection.device, blocked, ejection.ahe);
+            string? retried = ShowEjectBlockers(ejection.device, blocked, ejection.EjectAsync);
             // A null result means the blockers were not resolved, so the original exception
             // propagates.
             if (retried == null) throw;

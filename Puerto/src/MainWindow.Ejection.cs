@@ -4,28 +4,28 @@ namespace Puerto;
 
 public partial class MainWindow : Window
 {
-    private sealed class df
+    private sealed class DeviceEjection
     {
         public Device device = null!;
-        public MainWindow ahb = null!;
+        public MainWindow owner = null!;
         public EjectedUsb? recovery;
         public bool recoveryChecked;
 
-        internal Device ahd() => Storage.CurrentEjectTarget(device);
+        internal Device CurrentTarget() => Storage.CurrentEjectTarget(device);
 
         /// <summary>
         /// The port is read once, before the first attempt, while the device node is still in
         /// use. A refusal comes back with the processes found holding the device and the advice
         /// for them as its message.
         /// </summary>
-        internal async Task<string> ahe()
+        internal async Task<string> EjectAsync()
         {
             if (!recoveryChecked)
             {
                 recovery = CaptureRecovery(device);
                 recoveryChecked = true;
             }
-            using var overlay = new DeviceOperationWindow(ahb, device, ahb.DeviceName(device), false);
+            using var overlay = new DeviceOperationWindow(owner, device, owner.DeviceName(device), false);
             string message;
             try
             {

@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         form.Add("Puntos de montaje actuales", mounts);
         var info = new TextBlock { TextWrapping = System.Windows.TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 4) };
         form.Add("Sistema de archivos y capacidad", new ContentControl { Content = info });
-        var fields = new dw { aiw = this, form = form, choices = choices, selector = selector, label = label,
+        var fields = new VolumeProperties { owner = this, form = form, choices = choices, selector = selector, label = label,
             letter = letter, preferred = preferred, mounts = mounts, info = info, letterStatus = letterStatus,
             pendingPreferences = pendingPreferences, pendingLetters = pendingLetters };
 

@@ -7,9 +7,9 @@ public partial class MainWindow : Window
 {
     // The volume section of the device properties: the controls AddVolumeProperties builds and
     // the edits it has recorded but not yet saved.
-    private sealed partial class dw
+    private sealed partial class VolumeProperties
     {
-        public MainWindow aiw = null!;
+        public MainWindow owner = null!;
         public Editor form = null!;
         public List<Volume> choices = null!;
         public ComboBox selector = null!;
@@ -24,11 +24,11 @@ public partial class MainWindow : Window
         public Dictionary<string, string> pendingLetters = null!;
         public Dictionary<string, string?> pendingPreferences = null!;
 
-        internal Volume aix() => (Volume)selector.SelectedItem;
+        internal Volume CurrentVolume() => (Volume)selector.SelectedItem;
 
         // An unsaved choice, including a cleared one (null), takes precedence over the stored one.
-        internal string? aiy(Volume volume) =>
+        internal string? RequestedLetter(Volume volume) =>
             pendingPreferences.TryGetValue(volume.Id, out var pending) ? pending
-                : aiw.model.Preferences.PreferredLetters.GetValueOrDefault(volume.Id);
+                : owner.model.Preferences.PreferredLetters.GetValueOrDefault(volume.Id);
     }
 }
