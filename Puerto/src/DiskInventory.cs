@@ -62,17 +62,17 @@ internal static class DiskInventory
                     if (number is not { Length: >= 12 }) continue;
                     var id = new StringBuilder(512);
                     if (!SetupDiGetDeviceInstanceId(set, ref info, id, (uint)id.Capacity, out _)) continue;
-                    var removal = Query(handle, 0x2d0c14, 8);
+                    var hotPlugInfo = Query(handle, 0x2d0c14, 8);
                     // STORAGE_DEVICE_DESCRIPTOR: RemovableMedia is at byte 10 and BusType at
                     // offset 28. The 12 zero bytes ask for the standard device property.
-                    var bus = Query(handle, 0x2d1400, 4096, new byte[12]);
-                    var type = bus is { Length: >= 32 } ? BusName(BitConverter.ToUInt32(bus, 28)) : "Desconocido";
+                    var descriptor = Query(handle, 0x2d1400, 4096, new byte[12]);
+                    var bus = descriptor is { Length: >= 32 } ? BusName(BitConverter.ToUInt32(descriptor, 28)) : "Desconocido";
                     // Hot-plug is true if the media is removable, or if the hot-plug info reports
                     // removable media (byte 4) or a hot-pluggable device (byte 6).
-                    bool hot = bus is { Length: >= 11 } && bus[10] != 0 || removal is { Length: >= 7 } && (removal[4] != 0 || removal[6] != 0);
+                    bool hot = descriptor is { Length: >= 11 } && descriptor[10] != 0 || hotPlugInfo is { Length: >= 7 } && (hotPlugInfo[4] != 0 || hotPlugInfo[6] != 0);
                     // Falls back from friendly name to device description to instance id.
                     var name = ReadName(set, ref info, 12) ?? ReadName(set, ref info, 0) ?? id.ToString();
-                    found.Add(new Disk(id.ToString(), name, type, BitConverter.ToUInt32(number, 4), hot));
+                    found.Add(new Disk(id.ToString(), name, bus, BitConverter.ToUInt32(number, 4), hot));
                 }
                 finally { Marshal.FreeHGlobal(detail); }
             }

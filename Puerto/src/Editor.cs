@@ -109,7 +109,7 @@ public sealed class Editor : Window
         DockPanel.SetDock(close, Dock.Right);
         bar.Children.Add(close);
         // The title sits inside the bar with its own margin.
-        var title_label = new TextBlock
+        var titleLabel = new TextBlock
         {
             Text = title,
             FontWeight = FontWeights.SemiBold,
@@ -118,15 +118,15 @@ public sealed class Editor : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         // The title is where the window is dragged from.
-        title_label.MouseLeftButtonDown += (_, _) => DragMove();
-        bar.Children.Add(title_label);
+        titleLabel.MouseLeftButtonDown += (_, _) => DragMove();
+        bar.Children.Add(titleLabel);
         DockPanel.SetDock(bar, Dock.Top);
         layout.Children.Add(bar);
         // The footer holds the accept button and, unless the window is retry-only, a cancel
         // button. Footer actions are inserted before the last of them.
         footer = new() { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = diagnostic ? new Thickness(12, 0, 12, 10) : new Thickness(18, 0, 18, 18) };
-        var accept_button = new Button { Content = accept, IsDefault = true, Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 8, 0) };
-        if (diagnostic) accept_button.MinHeight = 32;
+        var acceptButton = new Button { Content = accept, IsDefault = true, Padding = new Thickness(12, 5, 12, 5), Margin = new Thickness(0, 0, 8, 0) };
+        if (diagnostic) acceptButton.MinHeight = 32;
         // A retry-only window has no cancel button. Its accept button runs the retry, and
         // Escape closes the window.
         retryOnly = retry != null;
@@ -139,7 +139,7 @@ public sealed class Editor : Window
         // that sets SaveChanges runs the commit while the form is disabled, and the window
         // closes with DialogResult only once it lands. A failed save keeps the window open with
         // the message visible.
-        accept_button.Click += async (_, _) =>
+        acceptButton.Click += async (_, _) =>
         {
             // A retry never closes the window, and it skips SaveChanges and the disabled state.
             if (retry != null) { await retry(); return; }
@@ -162,7 +162,7 @@ public sealed class Editor : Window
             }
             finally { committing = false; layout.IsEnabled = true; }
         };
-        footer.Children.Add(accept_button);
+        footer.Children.Add(acceptButton);
         if (!retryOnly)
         {
             // Added after the accept button, so it is the last footer child and footer actions are

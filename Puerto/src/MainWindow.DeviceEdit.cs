@@ -90,9 +90,9 @@ public partial class MainWindow
             return Task.CompletedTask;
         }
 
-        internal Task CreateTrueCrypt() => owner.TrueCrypt(false, form);
+        internal Task MountTrueCrypt() => owner.TrueCrypt(false, form);
 
-        internal Task OpenTrueCrypt() => owner.TrueCrypt(true, form);
+        internal Task DismountTrueCrypt() => owner.TrueCrypt(true, form);
 
         internal async Task SaveAsync()
         {

@@ -99,10 +99,10 @@ public partial class MainWindow : Window
         var cellStyle = new Style(typeof(DataGridCell));
         cellStyle.Setters.Add(new Setter(ForegroundProperty, Resources["Ink"]));
         cellStyle.Setters.Add(new Setter(BackgroundProperty, Resources["Surface"]));
-        var selectedCellStyle = new Trigger { Property = DataGridCell.IsSelectedProperty, Value = true };
-        selectedCellStyle.Setters.Add(new Setter(BackgroundProperty, Resources["Selected"]));
-        selectedCellStyle.Setters.Add(new Setter(BorderBrushProperty, Resources["Accent"]));
-        cellStyle.Triggers.Add(selectedCellStyle);
+        var selectedCellTrigger = new Trigger { Property = DataGridCell.IsSelectedProperty, Value = true };
+        selectedCellTrigger.Setters.Add(new Setter(BackgroundProperty, Resources["Selected"]));
+        selectedCellTrigger.Setters.Add(new Setter(BorderBrushProperty, Resources["Accent"]));
+        cellStyle.Triggers.Add(selectedCellTrigger);
         list.CellStyle = cellStyle;
         form.Add("Aplicaciones con archivos abiertos", list);
         var details = new Expander
@@ -168,16 +168,16 @@ public partial class MainWindow : Window
         };
         grid.Children.Add(overlay);
         form.Content = grid;
-        string? initialSearch = null;
+        string? selectedPath = null;
         var currentVeto = error;
         WControls.Button? close = null;
         WControls.Button? unlock = null;
 
-        // The row whose path matches initialSearch is selected again in the new list.
+        // The row whose path matches selectedPath is selected again in the new list.
         void ShowBlockers(IReadOnlyList<VolumeBlocker> blockers)
         {
             list.ItemsSource = blockers;
-            list.SelectedItem = blockers.FirstOrDefault(blocker => string.Equals(blocker.Path, initialSearch, StringComparison.OrdinalIgnoreCase));
+            list.SelectedItem = blockers.FirstOrDefault(blocker => string.Equals(blocker.Path, selectedPath, StringComparison.OrdinalIgnoreCase));
         }
 
         // Rechecks which processes keep files open on the vetoed volume. Cancellation is checked
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
                     currentVeto = new EjectBlockedException(currentVeto.Message, blockers, currentVeto.Veto, currentVeto.FileHint, currentVeto.VetoName);
                 // The selected row's path is read before ShowBlockers replaces the items.
                 if (list.SelectedItem is VolumeBlocker selected)
-                    initialSearch = selected.Path;
+                    selectedPath = selected.Path;
                 ShowBlockers(blockers);
                 if (blockers.Length == 0)
                     status.Text = "El volumen está libre.";
@@ -223,9 +223,9 @@ public partial class MainWindow : Window
             catch (EjectBlockedException exception)
             {
                 currentVeto = exception;
-                initialSearch = null;
+                selectedPath = null;
                 if (list.SelectedItem is VolumeBlocker selected)
-                    initialSearch = selected.Path;
+                    selectedPath = selected.Path;
                 ShowBlockers(exception.Blockers);
                 status.Text = "Todavía hay archivos en uso.";
             }
@@ -327,15 +327,15 @@ public partial class MainWindow : Window
         // The blockers from the original veto appear at once, and the retry then refreshes them.
         ShowBlockers(error.Blockers);
         retry?.Invoke();
-        // Once the form has rendered, the row whose file path matches initialSearch is reselected,
+        // Once the form has rendered, the row whose file path matches selectedPath is reselected,
         // comparing case-insensitively.
         form.ContentRendered += (_, _) =>
         {
-            if (list.Items.Count > 0 && !string.IsNullOrWhiteSpace(initialSearch))
+            if (list.Items.Count > 0 && !string.IsNullOrWhiteSpace(selectedPath))
             {
                 for (int index = 0; index < list.Items.Count; index++)
                 {
-                    if (list.Items[index] is VolumeBlocker process && string.Equals(process.Path, initialSearch, StringComparison.OrdinalIgnoreCase))
+                    if (list.Items[index] is VolumeBlocker process && string.Equals(process.Path, selectedPath, StringComparison.OrdinalIgnoreCase))
                     {
                         list.SelectedIndex = index;
                         break;

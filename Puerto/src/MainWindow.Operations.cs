@@ -266,28 +266,28 @@ public partial class MainWindow
 
     private async void SpeedClick(object sender, RoutedEventArgs e)
     {
-        // A non-null trial means a test is already running, so a second click is ignored.
-        if (SelectedVolume is not { } volume || trial is not null)
+        // A non-null speedTest means a test is already running, so a second click is ignored.
+        if (SelectedVolume is not { } volume || speedTest is not null)
         {
             return;
         }
         using CancellationTokenSource cancellation = new();
         // The token source is created before this try and disposed only when the method ends. The
-        // finally block clears trial first, so CancelClick never reaches a disposed source.
+        // finally block clears speedTest first, so CancelClick never reaches a disposed source.
         try
         {
-            trial = cancellation;
+            speedTest = cancellation;
             CancelTest.Visibility = Visibility.Visible;
             await Run(() => Benchmark(volume, cancellation));
         }
         finally
         {
-            trial = null;
+            speedTest = null;
             CancelTest.Visibility = Visibility.Collapsed;
         }
     }
 
-    private void CancelClick(object sender, RoutedEventArgs e) => trial?.Cancel();
+    private void CancelClick(object sender, RoutedEventArgs e) => speedTest?.Cancel();
 
     private async Task Connect(Profile profile, string? password)
     {

@@ -74,14 +74,14 @@ public partial class MainWindow : Window
         if (selector.SelectedIndex < 0)
             selector.SelectedIndex = 0;
         // The editing actions are enabled when at least one volume on the device is not Protected.
-        var protectedVolume = choices.Any(item => !item.Protected);
+        var editable = choices.Any(item => !item.Protected);
         form.Action("Aplicar etiqueta", fields.ChangeLabel,
-            protectedVolume, false, false);
+            editable, false, false);
         form.Action("Montar en carpeta NTFS…", fields.Browse,
-            protectedVolume, false, false);
+            editable, false, false);
         form.Action("Quitar punto de montaje seleccionado",
             fields.RemoveMount,
-            protectedVolume, false, false);
+            editable, false, false);
         form.Action("Explorar unidad", fields.OpenSelected,
             true, false, false);
         // This handler is attached only after the initial selection has filled the form, so

@@ -99,7 +99,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             recoveryPresenceTimer.Stop();
-            trial?.Cancel();
+            speedTest?.Cancel();
             if (diskNotification != IntPtr.Zero) UnregisterDeviceNotification(diskNotification);
             if (usbNotification != IntPtr.Zero) UnregisterDeviceNotification(usbNotification);
             if (source is not null) for (var id = 1; id <= 4; id++) UnregisterHotKey(source.Handle, id);

@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     private QuickPanel? quickPanel;
     private HwndSource? source;
     private nint diskNotification;
-    private System.Threading.CancellationTokenSource? trial;
+    private System.Threading.CancellationTokenSource? speedTest;
     private bool ready;
     private bool exiting;
     private nint usbNotification;

@@ -369,8 +369,8 @@ public partial class MainWindow : Window
 		var hasTrueCrypt = CryptoTool.Locate() != null;
 		form.Note(hasTrueCrypt ? "TrueCrypt está disponible en este equipo."
 			: "TrueCrypt no está instalado en una ubicación compatible.");
-		form.Action("Montar con TrueCrypt", edit.CreateTrueCrypt, hasTrueCrypt, false, false);
-		form.Action("Desmontar con TrueCrypt", edit.OpenTrueCrypt, hasTrueCrypt, false, false);
+		form.Action("Montar con TrueCrypt", edit.MountTrueCrypt, hasTrueCrypt, false, false);
+		form.Action("Desmontar con TrueCrypt", edit.DismountTrueCrypt, hasTrueCrypt, false, false);
 		form.SaveChanges = edit.SaveAsync;
 		form.ShowDialog();
 	}

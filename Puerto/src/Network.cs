@@ -43,18 +43,18 @@ public static class Network
                         continue;
                     }
                     Check(result);
-                    var resource = Marshal.SizeOf<Resource>();
+                    var entrySize = Marshal.SizeOf<Resource>();
                     for (var index = 0; index < count; index++)
                     {
-                        var item = Marshal.PtrToStructure<Resource>(buffer + index * resource);
+                        var item = Marshal.PtrToStructure<Resource>(buffer + index * entrySize);
                         // Only UNC remotes are kept; other providers' entries are skipped.
                         if (item.Remote?.StartsWith(@"\\", StringComparison.Ordinal) != true) continue;
                         var letter = item.Local ?? "";
                         // Connections without a drive letter are keyed by their UNC, so several of
                         // them can coexist. They sort first because their Letter is empty.
                         var name = letter.Length == 0 ? item.Remote : letter;
-                        var active = mappings.TryGetValue(name, out var current) && string.Equals(current.Unc, item.Remote, StringComparison.OrdinalIgnoreCase);
-                        mappings[name] = new(letter, item.Remote, flags == 0x00000001, flags == 0x00000003 || active);
+                        var remembered = mappings.TryGetValue(name, out var current) && string.Equals(current.Unc, item.Remote, StringComparison.OrdinalIgnoreCase);
+                        mappings[name] = new(letter, item.Remote, flags == 0x00000001, flags == 0x00000003 || remembered);
                     }
                 }
             }
@@ -102,14 +102,14 @@ public static class Network
         // Occupied letters are those of local drives plus those of known mappings, including
         // remembered ones that are not connected.
         var occupied = DriveInfo.GetDrives().Select(drive => drive.Name[..2]).Concat(mappings.Select(item => item.Letter)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var label = existing?.Letter ?? profile.Letter;
+        var letter = existing?.Letter ?? profile.Letter;
         // Automatic picks search from Z down to D.
-        label = label.Length > 0 ? label : Enumerable.Range('D', 'Z' - 'D' + 1).Reverse().Select(value => $"{(char)value}:").FirstOrDefault(value => !occupied.Contains(value) && !reserved.ToUpperInvariant().Contains(value[0])) ?? throw new InvalidOperationException("No quedan letras disponibles.");
+        letter = letter.Length > 0 ? letter : Enumerable.Range('D', 'Z' - 'D' + 1).Reverse().Select(value => $"{(char)value}:").FirstOrDefault(value => !occupied.Contains(value) && !reserved.ToUpperInvariant().Contains(value[0])) ?? throw new InvalidOperationException("No quedan letras disponibles.");
         // An existing mapping keeps its own letter, which is always in occupied, so the conflict
         // check applies only to new mappings.
-        if (existing is null && (occupied.Contains(label) || reserved.ToUpperInvariant().Contains(label[0]))) throw new InvalidOperationException($"La letra {label} está ocupada o reservada.");
+        if (existing is null && (occupied.Contains(letter) || reserved.ToUpperInvariant().Contains(letter[0]))) throw new InvalidOperationException($"La letra {letter} está ocupada o reservada.");
 
-        var resource = new Resource { Type = 1, Local = label, Remote = profile.Unc };
+        var resource = new Resource { Type = 1, Local = letter, Remote = profile.Unc };
         try
         {
             // A null password falls back to the stored credential. A blank user is passed as null.
@@ -122,7 +122,7 @@ public static class Network
             var sessions = mappings.Where(mapping => mapping.Active && mapping.Unc.StartsWith(@"\\" + profile.Server + @"\", StringComparison.OrdinalIgnoreCase)).ToArray();
             throw new CredentialConflict($"Windows detectó credenciales incompatibles para el mismo servidor (1219). {(sessions.Length == 0 ? "Windows no enumeró las sesiones afectadas." : "Sesiones visibles: " + string.Join(", ", sessions.Select(mapping => mapping.Display)) + ".")}", sessions, error);
         }
-        return label;
+        return letter;
     }
 
     /// <summary>

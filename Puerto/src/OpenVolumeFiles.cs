@@ -64,7 +64,7 @@ internal static class OpenVolumeFiles
             if (fileKind == 0) return [];
             var owners = new Dictionary<uint, SafeKernelHandle?>();
             var blockers = new List<VolumeBlocker>();
-            var buffer2 = new StringBuilder(1024);
+            var finalPath = new StringBuilder(1024);
             var watch = Stopwatch.StartNew();
             try
             {
@@ -88,11 +88,11 @@ internal static class OpenVolumeFiles
                     {
                         // Only disk files are asked for a path.
                         if (GetFileType(duplicated) != 1) continue;
-                        var result = GetFinalPathNameByHandle(duplicated, buffer2, (uint)buffer2.Capacity, 9);
+                        var result = GetFinalPathNameByHandle(duplicated, finalPath, (uint)finalPath.Capacity, 9);
                         // A result at or above capacity means the path did not fit, so it is
                         // skipped.
-                        if (result is 0 || result >= buffer2.Capacity) continue;
-                        var full = buffer2.ToString();
+                        if (result is 0 || result >= finalPath.Capacity) continue;
+                        var full = finalPath.ToString();
                         var volume = volumes.FirstOrDefault(item => full.StartsWith(item.Id, StringComparison.OrdinalIgnoreCase) || full.Equals(item.Id.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase));
                         if (volume is null) continue;
 

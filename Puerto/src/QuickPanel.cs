@@ -148,13 +148,13 @@ internal sealed class QuickPanel : Window {
     void Highlight() => result.Background = result.IsMouseOver || result.IsKeyboardFocusWithin ? hover : Brushes.Transparent;
     result.MouseEnter += (_, _) => Highlight(); result.MouseLeave += (_, _) => Highlight(); result.IsKeyboardFocusWithinChanged += (_, _) => Highlight();
     // Physical devices show their row actions only while a pointer or keyboard focus is on them.
-    void LightHidden() {
+    void RevealRowActions() {
       var opacity = result.IsMouseOver || result.IsKeyboardFocusWithin ? 1d : 0d;
       // Children[2] is the button column that Row adds third. Opacity is used instead of
       // Collapsed, so the column keeps its width and the buttons stay in the arrow-key list.
       foreach (var row in card.Children.OfType<Grid>()) ((UIElement)row.Children[2]).Opacity = opacity;
     }
-    if (entry.Physical) { result.MouseEnter += (_, _) => LightHidden(); result.MouseLeave += (_, _) => LightHidden(); result.IsKeyboardFocusWithinChanged += (_, _) => LightHidden(); LightHidden(); }
+    if (entry.Physical) { result.MouseEnter += (_, _) => RevealRowActions(); result.MouseLeave += (_, _) => RevealRowActions(); result.IsKeyboardFocusWithinChanged += (_, _) => RevealRowActions(); RevealRowActions(); }
     var menu = new ContextMenu();
     // A ContextMenu lives in its own popup tree and does not inherit the window's resources.
     // Merging them in applies the themed menu styles.

@@ -36,7 +36,7 @@ internal static class RestartManager
     /// <summary>
     /// Limited query access is enough for IsProcessCritical.
     /// </summary>
-    const uint Query = 0x1000;
+    const uint QueryLimitedInformation = 0x1000;
     const int ErrorMoreData = 234;
     const int ErrorAccessDenied = 5;
 
@@ -47,7 +47,7 @@ internal static class RestartManager
     /// </summary>
     internal static bool IsNonCritical(Process process)
     {
-        using var handle = OpenProcess(Query, false, (uint)process.Id);
+        using var handle = OpenProcess(QueryLimitedInformation, false, (uint)process.Id);
         if (handle.IsInvalid)
         {
             throw new Win32Exception(Marshal.GetLastWin32Error());

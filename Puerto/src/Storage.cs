@@ -45,7 +45,7 @@ public static class Storage
         var systemRoot = Path.GetPathRoot(Environment.SystemDirectory)!;
         // For a system root of "C:\" this queries @"\\.\C:".
         var systemDisks = DiskInventory.DiskNumbers(@"\\.\" + systemRoot[..2]);
-        var systemDisplayDisks = disks.Where(d => systemDisks.Contains(d.Number))
+        var systemEjectNodes = disks.Where(d => systemDisks.Contains(d.Number))
             .Select(d => FindEjectNode(d.Id)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var allVolumes = VolumeInventory.List();
         var devices = new List<Device>();
@@ -62,7 +62,7 @@ public static class Storage
             // A removable disk that shares its eject node with the system disk must not offer
             // ejection, because that would also take the system disk away. If the system disk
             // could not be found, nothing is ejectable and every volume is protected.
-            if (secondary || systemDisks.Length == 0 || systemDisplayDisks.Contains(eject))
+            if (secondary || systemDisks.Length == 0 || systemEjectNodes.Contains(eject))
                 eject = "";
             devices.Add(new Device(disk.Id, disk.Name, disk.Bus, eject,
                 [.. allVolumes.Where(v => v.Number == disk.Number)
@@ -97,8 +97,8 @@ public static class Storage
             uint size = 4;
             // Bits 2 and 4 of the capabilities are CM_DEVCAP_EJECTSUPPORTED and
             // CM_DEVCAP_REMOVABLE, so a node qualifies if it is either ejectable or removable.
-            if (CM_Get_DevNode_Registry_Property(node, Capabilities, out _, out var policy, ref size, 0) == 0
-                && (policy & 6) != 0)
+            if (CM_Get_DevNode_Registry_Property(node, Capabilities, out _, out var flags, ref size, 0) == 0
+                && (flags & 6) != 0)
             {
                 if (value.Equals(id, StringComparison.OrdinalIgnoreCase)) removableId = value;
                 if (value.StartsWith(@"USB\VID_", StringComparison.OrdinalIgnoreCase)
@@ -117,13 +117,13 @@ public static class Storage
     {
         if (device.EjectId == "" || CM_Locate_DevNode(out var node, device.EjectId, 0) != 0)
             throw new InvalidOperationException("Windows no ofrece expulsión para este dispositivo en su estado actual.");
-        var length = new StringBuilder(512);
-        if (CM_Request_Device_Eject(node, out var veto, length, (uint)length.Capacity, 0) == 0)
+        var vetoName = new StringBuilder(512);
+        if (CM_Request_Device_Eject(node, out var veto, vetoName, (uint)vetoName.Capacity, 0) == 0)
             return "Ya puedes desconectar la unidad";
         string[] vetoTypes = ["causa no expuesta", "controlador antiguo", "cierre pendiente", "aplicación",
             "servicio", "archivos abiertos", "dispositivo", "controlador", "operación ilegal", "alimentación",
             "no extraíble", "controlador heredado", "privilegios insuficientes", "dispositivo ya retirado"];
-        var fileHint = length.ToString();
+        var fileHint = vetoName.ToString();
         // A veto name containing control characters is discarded rather than shown or used as a
         // hint.
         if (fileHint.Any(char.IsControl)) fileHint = "";
@@ -175,18 +175,18 @@ public static class Storage
             Path.GetPathRoot(Environment.SystemDirectory), StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("El volumen está protegido o carece de identificador.");
         if (!Current(volume)) throw new InvalidOperationException("El volumen cambió desde el último inventario.");
-        var target2 = target.Trim().TrimEnd(':').ToUpperInvariant();
-        if (target2.Length == 1)
+        var letter = target.Trim().TrimEnd(':').ToUpperInvariant();
+        if (letter.Length == 1)
         {
-            if (target2[0] is < 'D' or > 'Z' || reserved.ToUpperInvariant().Contains(target2[0]))
+            if (letter[0] is < 'D' or > 'Z' || reserved.ToUpperInvariant().Contains(letter[0]))
                 throw new ArgumentException("Letra no disponible según la política de Puerto.");
-            target = target2 + @":\";
+            target = letter + @":\";
             // Asking for the letter the volume already has does nothing.
             if (target.Equals(volume.Root, StringComparison.OrdinalIgnoreCase)) return;
             // Mapped network letters are checked as well as the drives that DriveInfo reports.
             if (DriveInfo.GetDrives().Any(d => d.Name.Equals(target, StringComparison.OrdinalIgnoreCase))
                 || Network.List().Any(m => m.Letter == target[..2]))
-                throw new IOException("La letra " + target2 + ": ya está ocupada.");
+                throw new IOException("La letra " + letter + ": ya está ocupada.");
         }
         else
         {
