@@ -100,13 +100,13 @@ internal static class DiskInventory
             // Extents start at offset 8, 24 bytes each. For example, 2 extents need 56 bytes. The
             // count check stops a bad count from reading past the buffer. Distinct merges several
             // extents on one disk.
-            if ((long)(uint)count <= (extents.Length - 8) / 24) return Enumerable.Range(0, count).Select(i => BitConverter.ToUInt32(extents, 8 + i * 24)).Distinct().ToArray();
+            if ((uint)count <= (extents.Length - 8) / 24) return Enumerable.Range(0, count).Select(i => BitConverter.ToUInt32(extents, 8 + i * 24)).Distinct().ToArray();
         }
         // Used when the volume-extents query fails or its count doesn't fit the buffer.
         var number = Query(handle, 0x2d1080, 12);
         return number is { Length: >= 12 } ? [BitConverter.ToUInt32(number, 4)] : [];
     }
-    static SafeFileHandle Open(string path) => CreateFile(path, 0, 7, IntPtr.Zero, 3, 0, IntPtr.Zero);
+    static SafeFileHandle Open(string path) => CreateFile(path, 0, 7, IntPtr.Zero, NativeMethods.OpenExisting, 0, IntPtr.Zero);
     static byte[]? Query(SafeFileHandle handle, uint code, int capacity, byte[]? input = null)
     {
         var output = new byte[capacity];

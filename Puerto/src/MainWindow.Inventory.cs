@@ -252,12 +252,10 @@ public partial class MainWindow : Window
                 retry?.Invoke();
                 return;
             }
-            int processId = 0;
             System.Diagnostics.Process? process = null;
             try
             {
-                processId = (int)blocker.Pid;
-                process = System.Diagnostics.Process.GetProcessById(processId);
+                process = System.Diagnostics.Process.GetProcessById((int)blocker.Pid);
                 // The warning only informs. Explorer is still closed after it is acknowledged.
                 if (string.Equals(process.ProcessName, "explorer", StringComparison.OrdinalIgnoreCase))
                     ThemedMessage.Show(form, "Explorer será cerrado. La barra, el escritorio y las ventanas abiertas desaparecerán hasta que lo reinicies desde el Administrador de tareas o cierres sesión.", "Explorer afecta toda la sesión", MessageBoxButton.OK, MessageBoxImage.Warning);

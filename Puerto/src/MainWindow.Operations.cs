@@ -210,7 +210,7 @@ public partial class MainWindow
                     status = process.ExitCode;
                     throw new IOException(status switch
                     {
-                        20001 => $"Windows no pudo asignar la nueva letra ni restaurar {volume.Root}. Actualiza el inventario para comprobar el volumen.",
+                        DriveLetterRestoreException.ExitCode => $"Windows no pudo asignar la nueva letra ni restaurar {volume.Root}. Actualiza el inventario para comprobar el volumen.",
                         2 => "El volumen cambió o ya no está conectado. Actualiza el inventario.",
                         5 or 1314 => "Windows denegó el cambio incluso con permisos de administrador.",
                         _ => $"Windows no realizó el cambio ({process.ExitCode}). Comprueba que la letra siga disponible."
@@ -493,7 +493,7 @@ public partial class MainWindow
                     // UNC, only the logon credential is changed and no remap happens.
                     if (old is not null && string.Equals(letter.SelectedItem as string, current, StringComparison.Ordinal) &&
                         Mapping.Query(expected) is { } existing &&
-                        existing.Active && Enumerable.Single(model.Mappings, m => m.Letter == expected) is var active &&
+                        existing.Active && model.Mappings.Single(m => m.Letter == expected) is var active &&
                         (existing.Unc.Equals(profile.Unc, StringComparison.OrdinalIgnoreCase) ||
                          active.Unc.Equals(profile.Unc, StringComparison.OrdinalIgnoreCase)))
                     {
@@ -599,7 +599,7 @@ public partial class MainWindow
     private void ReadSettings()
     {
         Preferences preferences = model.Preferences;
-        AccentHex.Text = ThemePalette.Normalize(preferences.Accent) ?? "#0B856F";
+        AccentHex.Text = ThemePalette.Normalize(preferences.Accent) ?? ThemePalette.Jade;
         Dark.IsChecked = preferences.Dark;
         BlackLime.IsChecked = preferences.BlackLime;
         Startup.IsChecked = preferences.Startup;

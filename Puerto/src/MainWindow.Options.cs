@@ -95,7 +95,7 @@ namespace Puerto
                 var imported = LocalStore.Load(picker.FileName);
                 // A missing or invalid accent falls back to the default colour instead of failing
                 // the import.
-                imported.Accent = ThemePalette.Normalize(imported.Accent) ?? "#0B856F";
+                imported.Accent = ThemePalette.Normalize(imported.Accent) ?? ThemePalette.Jade;
                 imported.Profiles = imported.Profiles.Select(Network.Validate).ToList();
                 // This runs before model.Preferences is replaced, so a duplicate Id aborts the
                 // import and leaves the current settings in place.

@@ -190,7 +190,7 @@ public partial class MainWindow : Window
     private void ChooseAccentClick(object sender, RoutedEventArgs e)
     {
         // An invalid hex in the box falls back to #0B856F as the dialog's starting colour.
-        Color current = (Color)ColorConverter.ConvertFromString(ThemePalette.Normalize(AccentHex.Text) ?? "#0B856F");
+        Color current = (Color)ColorConverter.ConvertFromString(ThemePalette.Normalize(AccentHex.Text) ?? ThemePalette.Jade);
         using Forms.ColorDialog dialog = new()
         {
             FullOpen = true,
@@ -226,7 +226,7 @@ public partial class MainWindow : Window
         }
         await Run(async () =>
         {
-            ExportedTheme theme = new("puerto-theme-v1", Dark.IsChecked == true, accent, BlackLime.IsChecked == true);
+            ExportedTheme theme = new(ExportedTheme.Identifier, Dark.IsChecked == true, accent, BlackLime.IsChecked == true);
             await Task.Run(() => LocalStore.SaveTheme(theme, dialog.FileName));
             model.Status = "Tema exportado.";
         });

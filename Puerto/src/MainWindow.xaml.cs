@@ -228,7 +228,7 @@ public partial class MainWindow : Window
 	/// <summary>
 	/// A lettered mapping opens its drive root, and a letterless one opens its UNC path.
 	/// </summary>
-	private static String MappingPath(Mapping mapping) => mapping.Letter.Length > 0 ? mapping.Letter + "\\" : mapping.Unc;
+	private static string MappingPath(Mapping mapping) => mapping.Letter.Length > 0 ? mapping.Letter + "\\" : mapping.Unc;
 
 	private async void OpenClick(object sender, RoutedEventArgs e)
 	{

@@ -45,7 +45,7 @@ internal sealed class NativeTrayVisibility : IDisposable
     readonly string refreshProgram = Path.Combine(Environment.SystemDirectory, "systray.exe");
     FileStream? lease;
 
-    /// <summary>Pure bit transition, exercised independently from the shell seam.</summary>
+    /// <summary>The Services value with the eject icon's bit cleared.</summary>
     internal static int HiddenValue(int current) => current & ~EjectIconBit;
 
     /// <summary>Restores only Puerto's one-bit change; setting the bit on exit is intentional.</summary>
@@ -129,7 +129,7 @@ public record DevicePreferences(string Name = "", string Icon = "▣", bool Hidd
 public class Preferences
 {
     public bool Dark { get; set; }
-    public string Accent { get; set; } = "#0B856F";
+    public string Accent { get; set; } = ThemePalette.Jade;
     public bool MinimizeToTray { get; set; } = true;
     public bool HideNativeTray { get; set; } = true;
     public bool BlackLime { get; set; }

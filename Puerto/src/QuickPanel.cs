@@ -120,8 +120,8 @@ internal sealed class QuickPanel : Window {
     focus.Focus();
   }
   private Border Card(QuickEntry entry) {
-    Border result = null!; QuickAction? primary = entry.Actions.FirstOrDefault(action => action.EntryAction); StackPanel card = null!;
-    card = new StackPanel(); var hasIcon = entry.Physical || entry.CustomIcon is not null;
+    Border result = null!; QuickAction? primary = entry.Actions.FirstOrDefault(action => action.EntryAction);
+    var card = new StackPanel(); var hasIcon = entry.Physical || entry.CustomIcon is not null;
     var row = Row(hasIcon ? "" : entry.Symbol, entry.Name, entry.Physical ? "" : entry.Detail, entry.Actions);
     card.Children.Add(row);
     foreach (var volume in entry.Volumes) {
@@ -152,7 +152,7 @@ internal sealed class QuickPanel : Window {
       var opacity = result.IsMouseOver || result.IsKeyboardFocusWithin ? 1d : 0d;
       // Children[2] is the button column that Row adds third. Opacity is used instead of
       // Collapsed, so the column keeps its width and the buttons stay in the arrow-key list.
-      foreach (var row in card.Children.OfType<Grid>()) ((UIElement)row.Children[2]).Opacity = opacity;
+      foreach (var row in card.Children.OfType<Grid>()) row.Children[2].Opacity = opacity;
     }
     if (entry.Physical) { result.MouseEnter += (_, _) => RevealRowActions(); result.MouseLeave += (_, _) => RevealRowActions(); result.IsKeyboardFocusWithinChanged += (_, _) => RevealRowActions(); RevealRowActions(); }
     var menu = new ContextMenu();

@@ -5,8 +5,7 @@ using Puerto;
 Console.OutputEncoding = Encoding.UTF8;
 try
 {
-    var arguments = args;
-    switch (arguments)
+    switch (args)
     {
         case ["help" or "--help"]:
             Console.WriteLine("Puerto · comandos\n  puerto-cli list\n  puerto-cli network\n  puerto-cli profiles\n  puerto-cli eject E:\n  puerto-cli connect Compartida\n  puerto-cli disconnect Compartida\nEl último argumento puede ser el nombre o el identificador de un perfil.\nLa desconexión conserva un mapeo persistente.");
