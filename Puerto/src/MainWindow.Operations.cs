@@ -173,16 +173,16 @@ public partial class MainWindow
     private async Task MountWithConsent(Volume volume, string target, bool replace)
     {
         string reserved = model.Preferences.Reserved;
-        int status = -1;
+        bool denied = false;
         try
         {
             await Task.Run(() => Storage.Mount(volume, target, replace, reserved));
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode is 5 or 1314)
         {
-            status = 1;
+            denied = true;
         }
-        if (status == 1)
+        if (denied)
         {
             // The "runas" verb needs UseShellExecute = true. This relaunches the same executable
             // elevated.
@@ -207,8 +207,7 @@ public partial class MainWindow
                 // messages, and anything else gets the generic one.
                 if (process.ExitCode != 0)
                 {
-                    status = process.ExitCode;
-                    throw new IOException(status switch
+                    throw new IOException(process.ExitCode switch
                     {
                         DriveLetterRestoreException.ExitCode => $"Windows no pudo asignar la nueva letra ni restaurar {volume.Root}. Actualiza el inventario para comprobar el volumen.",
                         2 => "El volumen cambió o ya no está conectado. Actualiza el inventario.",
