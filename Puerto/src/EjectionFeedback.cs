@@ -9,12 +9,12 @@ static class EjectionFeedback
 {
     // The text is decided here from the entries that the scan returned. An entry with write
     // access is picked regardless of its place in the list.
-    internal static string Describe(EjectBlockedException veto, VolumeBlocker[] entries)
+    internal static string Describe(EjectBlockedException refusal, VolumeBlocker[] entries)
     {
         // Only the first entry with write access is named, even when several can write.
         var writer = entries.FirstOrDefault(item => item.MayWrite);
         // Codes not listed here fall back to advice based on the scan's entries.
-        string status = veto.Veto switch
+        string status = refusal.Veto switch
         {
             12 => "Windows rechazó la expulsión por permisos insuficientes. Prueba desde una sesión autorizada o usa la extracción segura de Windows.",
             1 or 7 or 11 => "Un controlador impide la expulsión. Espera a que termine su operación y pulsa Reintentar.",
@@ -30,30 +30,30 @@ static class EjectionFeedback
         };
         // The texts for these codes do not name the writer, so its advice is appended. The default
         // arm already includes it.
-        if (writer != null && veto.Veto is 2 or 6)
+        if (writer != null && refusal.Veto is 2 or 6)
         {
             status += "\n\n" + Writing(writer);
         }
         // Added only when a scan was possible and found no entry, and only for codes whose advice
         // is to wait or stop using the drive.
-        if (entries.Length == 0 && veto.CanScan && veto.Veto is 1 or 2 or 4 or 6 or 7 or 11)
+        if (entries.Length == 0 && refusal.CanScan && refusal.Veto is 1 or 2 or 4 or 6 or 7 or 11)
         {
             status += "\n\nNo se identificó el proceso responsable.";
         }
         // The component that Windows names is shown, unless it is a raw device path, too long,
         // or unprintable.
-        string device = veto.VetoName.Trim();
-        if (device.StartsWith(@"STORAGE\Volume", StringComparison.OrdinalIgnoreCase) ||
-            device.StartsWith(@"\Device\", StringComparison.OrdinalIgnoreCase) ||
-            device.Length > 160 ||
-            device.Any(ch => char.IsControl(ch) || char.IsSurrogate(ch) ||
+        string component = refusal.VetoName.Trim();
+        if (component.StartsWith(@"STORAGE\Volume", StringComparison.OrdinalIgnoreCase) ||
+            component.StartsWith(@"\Device\", StringComparison.OrdinalIgnoreCase) ||
+            component.Length > 160 ||
+            component.Any(ch => char.IsControl(ch) || char.IsSurrogate(ch) ||
                 char.GetUnicodeCategory(ch) is UnicodeCategory.PrivateUse or UnicodeCategory.OtherNotAssigned ||
                 ch is '\u25a0' or '\u25a1' or '\ufffd'))
         {
-            device = "";
+            component = "";
         }
         // An empty or rejected name leaves the status unchanged.
-        return device.Length == 0 ? status : $"{status}\n\nOrigen indicado por Windows: {device}";
+        return component.Length == 0 ? status : $"{status}\n\nOrigen indicado por Windows: {component}";
     }
     internal static string Writing(VolumeBlocker writer)
     {

@@ -38,14 +38,14 @@ public partial class MainWindow : Window
                 await action(volume);
                 await owner.Refresh();
                 if (owner.model.Inventory.SelectMany(d => d.Volumes)
-                    .FirstOrDefault(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) is not { } n)
+                    .FirstOrDefault(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase)) is not { } refreshed)
                     throw new IOException("El volumen ya no aparece en el inventario.");
-                int i = choices.FindIndex(x => x.Id == id);
-                choices[i] = n;
+                int index = choices.FindIndex(x => x.Id == id);
+                choices[index] = refreshed;
                 // The list is refreshed before reselecting so the selector shows the replacement
                 // object, and the detail fields are then rebuilt from it.
                 selector.Items.Refresh();
-                selector.SelectedIndex = i;
+                selector.SelectedIndex = index;
                 ShowSelectedVolume();
             }
             finally { owner.operations.Release(); }
