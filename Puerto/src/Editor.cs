@@ -1,10 +1,8 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 namespace Puerto;
 /// <summary>
 /// The shell's own window for editing fields, used for properties dialogs and diagnostics.

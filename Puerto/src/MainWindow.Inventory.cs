@@ -1,21 +1,13 @@
-using System.ComponentModel;
-using System.Diagnostics;
-using System.IO;
-using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using WControls = System.Windows.Controls;
 using WForms = System.Windows.Forms;
-using WMedia = System.Windows.Media;
 using MediaAnimation = System.Windows.Media.Animation;
 using ControlsPrimitives = System.Windows.Controls.Primitives;
 

@@ -7,7 +7,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Wf = System.Windows.Forms;

@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-using System.Threading.Tasks;
 namespace Puerto
 {
     public partial class MainWindow

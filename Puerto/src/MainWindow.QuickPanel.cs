@@ -1,16 +1,8 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using System.IO;
 using Forms = System.Windows.Forms;
-using MediaColor = System.Windows.Media.Color;
-using Microsoft.Win32;
-using System.Windows.Media;
 
 namespace Puerto;
 

@@ -1,9 +1,4 @@
 using System.Diagnostics;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Resources;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -11,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 
 namespace Puerto;

@@ -1,12 +1,7 @@
-using Microsoft.Win32;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Threading;
 using Forms = System.Windows.Forms;
 namespace Puerto;
 public partial class MainWindow : Window

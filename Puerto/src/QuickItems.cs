@@ -1,6 +1,3 @@
-using System;
-using Microsoft.Win32;
-
 namespace Puerto;
 
 internal sealed record QuickAction(string Label, string Symbol, Action Invoke, bool MenuOnly = false, bool InHeader = false, bool EntryAction = false);

@@ -1,18 +1,7 @@
-using System.Drawing;
-using System.IO.Pipes;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Windows;
-using Microsoft.Win32;
-using Drawing = System.Drawing;
-using Forms = System.Windows.Forms;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 
 namespace Puerto;
 

@@ -1,11 +1,7 @@
-using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.IO;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using System.Linq;
 
 
 

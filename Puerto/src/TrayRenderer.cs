@@ -4,13 +4,10 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using DrawingBrush = System.Drawing.SolidBrush;
 using MediaColor = System.Windows.Media.Color;
-using MediaColorConverter = System.Windows.Media.ColorConverter;
 using MediaPen = System.Windows.Media.Pen;
 using MediaPenLineCap = System.Windows.Media.PenLineCap;
 using MediaPenLineJoin = System.Windows.Media.PenLineJoin;
 using MediaSolidBrush = System.Windows.Media.SolidColorBrush;
-using WpfRect = System.Windows.Rect;
-using WpfVisual = System.Windows.Media.Visual;
 using MediaImaging = System.Windows.Media.Imaging;
 
 namespace Puerto;

@@ -3,9 +3,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using WpfButton = System.Windows.Controls.Button;
-using WpfImage = System.Windows.Controls.Image;
-using DrawingPoint = System.Drawing.Point;
 
 namespace Puerto;
 

@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Text.Json;
-using Puerto;
 
 namespace Puerto.Tests;
 

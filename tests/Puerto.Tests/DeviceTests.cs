@@ -1,6 +1,5 @@
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Puerto;
 
 namespace Puerto.Tests;
 

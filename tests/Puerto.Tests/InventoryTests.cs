@@ -1,5 +1,3 @@
-using Puerto;
-
 namespace Puerto.Tests;
 
 /// <summary>The inventory rows, letters and USB changes the devices tab and tray rest on.</summary>

@@ -1,5 +1,3 @@
-using Puerto;
-
 namespace Puerto.Tests;
 
 /// <summary>SMB profile rules and the credentials kept in the Windows store.</summary>

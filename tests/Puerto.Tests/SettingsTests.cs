@@ -1,5 +1,3 @@
-using Puerto;
-
 namespace Puerto.Tests;
 
 /// <summary>Settings, theme and welcome files, and the rules that read them.</summary>
