@@ -53,9 +53,9 @@ public partial class MainWindow : Window
         ReadSettings();
         // These handlers are invoked once with null arguments to fill the initial state, so they
         // must not read their arguments.
-        DeviceChanged(null, null!);
-        ProfileChanged(null, null!);
-        MappingChanged(null, null!);
+        DeviceChanged(null!, null!);
+        ProfileChanged(null!, null!);
+        MappingChanged(null!, null!);
         tray.MouseClick += (_, args) =>
         {
             if (args.Button == System.Windows.Forms.MouseButtons.Left) ToggleQuickPanel();

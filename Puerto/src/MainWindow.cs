@@ -95,7 +95,7 @@ public partial class MainWindow : Window
         }
         AddContext(Devices, () =>
         {
-            Device device = SelectedDevice;
+            Device device = SelectedDevice!;
             DevicePreferences preference = model.For(device);
             return new object[]
             {
