@@ -132,7 +132,7 @@ public static class Network
     public static string Connect(Profile profile, string? password, bool remember, string reserved)
     {
         var letter = Connect(profile, password, reserved);
-        if (remember && password is not null) Credentials.Save(profile, password);
+        ChangeLogon(profile, password, remember);
         return letter;
     }
 
